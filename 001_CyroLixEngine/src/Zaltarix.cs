@@ -1,0 +1,251 @@
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace CyroLix.Engine;
+public sealed record NoteMap(double DurationSeconds, NoteInterval[] Notes, PitchFrame[] PitchCurve, DiagnosticInterval[] Diagnostics)
+{
+    public ProbableBend[] Bends { get; init; } = [];
+}
+
+public sealed record AnalysisProgress(AnalysisStage Stage)
+{
+    public int Index => (int)Stage;
+    public int Total => 5;
+    public string Name => Stage switch
+    {
+        AnalysisStage.Preparing => "Preparing audio and local runtime",
+        AnalysisStage.EstimatingPitch => "Estimating pitch and audio features",
+        AnalysisStage.SegmentingNotes => "Segmenting notes",
+        AnalysisStage.DetectingBends => "Detecting probable bends",
+        AnalysisStage.PreparingMap => "Preparing the note map",
+        _ => throw new ArgumentOutOfRangeException(nameof(Stage))
+    };
+}
+
+public sealed record TimeAnnotation(string Id, string Title, string Description, double StartSeconds, double EndSeconds);
+
+public static class AnnotationEditor
+{
+    public static void Validate(TimeAnnotation[] items, double duration)
+    {
+        if (items is null || items.Length > 10_000) throw new InvalidDataException("Invalid annotation collection.");
+        HashSet<string> ids = [];
+        double previousEnd = 0;
+        foreach (TimeAnnotation item in items)
+        {
+            // Items must already be sorted by start. Touching is allowed, since a start may equal
+            // the previous end. Times lie within 0 and the duration, and each length is positive.
+            // An empty description passes; a null one does not.
+            if (item is null ||
+                string.IsNullOrWhiteSpace(item.Id) || !ids.Add(item.Id) ||
+                string.IsNullOrWhiteSpace(item.Title) || item.Title.Length > 200 ||
+                item.Description is null || item.Description.Length > 2000 ||
+                !double.IsFinite(item.StartSeconds) || !double.IsFinite(item.EndSeconds) ||
+                item.StartSeconds < previousEnd || item.StartSeconds < 0 ||
+                item.EndSeconds > duration || item.EndSeconds <= item.StartSeconds)
+            {
+                throw new InvalidDataException("Annotations need a title (up to200 characters), description (up to2000), positive in-audio times and no overlaps.");
+            }
+            previousEnd = item.EndSeconds;
+        }
+    }
+
+    private static TimeAnnotation[] Checked(IEnumerable<TimeAnnotation> items, double duration)
+    {
+        TimeAnnotation[] result = items.OrderBy(a => a.StartSeconds).ToArray();
+        Validate(result, duration);
+        return result;
+    }
+
+    public static TimeAnnotation[] Create(TimeAnnotation[] items, double start, double duration)
+    {
+        Validate(items, duration);
+        if (!double.IsFinite(start) || start < 0 || start >= duration || items.Any(a => start >= a.StartSeconds && start < a.EndSeconds))
+            throw new InvalidDataException("Double-click an empty annotation interval.");
+        // The new annotation lasts one second but stops at the next annotation or the audio end. A
+        // start of 4.5 before an annotation at 5.0 ends at 5.0.
+        double boundary = items.Where(a => a.StartSeconds > start).Select(a => a.StartSeconds).DefaultIfEmpty(duration).Min();
+        return Checked(items.Append(new TimeAnnotation(Guid.NewGuid().ToString("N"), "New annotation", "", start, Math.Min(start + 1, boundary))), duration);
+    }
+
+    public static TimeAnnotation[] Update(TimeAnnotation[] items, TimeAnnotation value, double duration)
+    {
+        if (!items.Any(a => a.Id == value.Id)) throw new InvalidDataException("Select an annotation.");
+        // The replacement is matched by Id and its times may place it anywhere. The result is
+        // re-sorted and any overlap throws.
+        return Checked(items.Select(a => a.Id == value.Id ? value : a), duration);
+    }
+
+    public static TimeAnnotation[] Move(TimeAnnotation[] items, int index, double delta, double duration)
+    {
+        Validate(items, duration);
+        if (index < 0 || index >= items.Length || !double.IsFinite(delta)) throw new InvalidDataException("Invalid annotation movement.");
+        TimeAnnotation item = items[index];
+        double left = index == 0 ? 0 : items[index - 1].EndSeconds, right = index == items.Length - 1 ? duration : items[index + 1].StartSeconds;
+        double lowerDelta = left - item.StartSeconds, upperDelta = right - item.EndSeconds;
+        // Slide as far as the neighbours allow rather than overlap them.
+        double accepted = Math.Clamp(delta, lowerDelta, upperDelta);
+        TimeAnnotation[] output = items.ToArray();
+        // At a clamped bound the edge snaps to the neighbour's exact value instead of adding the
+        // delta, so rounding cannot leave a sliver of overlap or gap. An item at 3 to 4 after a
+        // neighbour ending at 2, moved by -5, becomes 2 to 3.
+        output[index] = item with {StartSeconds = accepted == lowerDelta ? left : item.StartSeconds + accepted, EndSeconds = accepted == upperDelta ? right : item.EndSeconds + accepted};
+        Validate(output, duration);
+        return output;
+    }
+
+    public static TimeAnnotation[] Resize(TimeAnnotation[] items, int index, bool startEdge, double time, double duration)
+    {
+        Validate(items, duration);
+        if (index < 0 || index >= items.Length || !double.IsFinite(time)) throw new InvalidDataException("Invalid annotation resize.");
+        TimeAnnotation[] output = items.ToArray(); TimeAnnotation item = items[index]; double minimum = 1e-6;
+        // An annotation already at the minimum length is returned unchanged.
+        if (item.EndSeconds - item.StartSeconds <= minimum) return output;
+        if (startEdge)
+        {
+            // Exact equality marks a shared boundary. Dragging it also moves the previous
+            // annotation's end, down to the minimum length. A previous 1 to 2 and an item 2 to 3,
+            // dragged to 1.5, become 1 to 1.5 and 1.5 to 3.
+            bool touchingPrevious = index > 0 && items[index - 1].EndSeconds == item.StartSeconds;
+            double left = index == 0 ? 0 : touchingPrevious ? items[index - 1].StartSeconds + minimum : items[index - 1].EndSeconds;
+            if (left > item.EndSeconds - minimum) return output;
+            time = Math.Clamp(time, left, item.EndSeconds - minimum);
+            output[index] = item with {StartSeconds = time};
+            if (touchingPrevious) output[index - 1] = items[index - 1] with {EndSeconds = time};
+        }
+        else
+        {
+            // Same rule for the end edge and the following annotation.
+            bool touchingNext = index + 1 < items.Length && items[index + 1].StartSeconds == item.EndSeconds;
+            double right = index == items.Length - 1 ? duration : touchingNext ? items[index + 1].EndSeconds - minimum : items[index + 1].StartSeconds;
+            if (item.StartSeconds + minimum > right) return output;
+            time = Math.Clamp(time, item.StartSeconds + minimum, right);
+            output[index] = item with {EndSeconds = time};
+            if (touchingNext) output[index + 1] = items[index + 1] with {StartSeconds = time};
+        }
+        Validate(output, duration);
+        return output;
+    }
+}
+public sealed class AudioAnalyzer
+{
+    private readonly PythonPitchWorker pitchWorker;
+    public AudioAnalyzer(PythonPitchWorker pitchWorker) => this.pitchWorker = pitchWorker;
+
+    public async Task<NoteMap> AnalyzeAsync(string audioPath, CancellationToken cancellationToken = default, IProgress<AnalysisProgress>? progress = null, SegmentationProfile? profile = null)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        progress?.Report(new AnalysisProgress(AnalysisStage.Preparing));
+        AudioFeatures features = await pitchWorker.AnalyzeAsync(audioPath, cancellationToken, progress).ConfigureAwait(false);
+        return await Task.Run(() =>
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            progress?.Report(new AnalysisProgress(AnalysisStage.SegmentingNotes));
+            NoteSegmenter segmenter = new(profile);
+            // Gap filling needs the bends from an unfilled segmentation to know which frames to
+            // protect, so notes are segmented twice when evidence exists.
+            if (features.GapFill is not null)
+            {
+                NoteMap baseline = segmenter.Segment(features);
+                features = ConservativePitchGaps.Apply(features, baseline, cancellationToken);
+            }
+            NoteMap map = segmenter.Segment(features, () =>
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                progress?.Report(new AnalysisProgress(AnalysisStage.DetectingBends));
+            });
+            cancellationToken.ThrowIfCancellationRequested();
+            progress?.Report(new AnalysisProgress(AnalysisStage.PreparingMap));
+            ResultValidator.Validate(map);
+            return map;
+        }, cancellationToken).ConfigureAwait(false);
+    }
+}
+
+public static class ConservativePitchGaps
+{
+    /// <summary>
+    /// Semitone scale with 440 Hz at 69; 880 Hz gives 81.
+    /// </summary>
+    private static double Pitch(double hz) => 69 + 12 * Math.Log2(hz / 440);
+    private static double Median(IEnumerable<double> values)
+    {
+        double[] ordered = values.Order().ToArray();
+        return ordered.Length % 2 == 1 ? ordered[ordered.Length / 2] : (ordered[ordered.Length / 2 - 1] + ordered[ordered.Length / 2]) / 2;
+    }
+
+    public static AudioFeatures Apply(AudioFeatures features, NoteMap baseline, CancellationToken cancellation = default)
+    {
+        PitchGapEvidence? evidence = features.GapFill;
+        if (evidence is null) return features;
+        int length = features.PitchFrames.Length;
+        if (evidence.Alternative.Length != length || evidence.Periodicity.Length != length || evidence.Support.Length != length || evidence.BaseProbability.Length != length || evidence.AlternativeProbability.Length != length || evidence.EnergyEligible.Length != length)
+            throw new InvalidDataException("Pitch gap evidence has inconsistent lengths.");
+        // Alternative frames must share the base frame times, because a replaced frame takes the
+        // alternative's timestamp.
+        for (int i = 0; i < length; i++) if (evidence.Alternative[i].TimeSeconds != features.PitchFrames[i].TimeSeconds || evidence.Alternative[i].FrequencyHz is <= 0 or double.NaN or double.PositiveInfinity || evidence.Alternative[i].Voiced && evidence.Alternative[i].FrequencyHz is null || !double.IsFinite(evidence.Periodicity[i]) || !double.IsFinite(evidence.BaseProbability[i]) || !double.IsFinite(evidence.AlternativeProbability[i]) || evidence.Support[i] < 0) throw new InvalidDataException("Invalid pitch gap evidence.");
+
+        // Frames within 50 ms of a note carrying a baseline bend are never replaced, so gap
+        // filling cannot erase a detected bend.
+        bool[] protectedFrames = new bool[length];
+        foreach (ProbableBend bend in baseline.Bends)
+        {
+            NoteInterval note = baseline.Notes[bend.NoteIndex];
+            for (int i = 0; i < length; i++) if (features.PitchFrames[i].TimeSeconds >= note.StartSeconds - .05 && features.PitchFrames[i].TimeSeconds <= note.EndSeconds + .05) protectedFrames[i] = true;
+        }
+        var accept = new bool[length];
+        for (int i = 0; i < length;)
+        {
+            cancellation.ThrowIfCancellationRequested();
+            if (!evidence.Alternative[i].Voiced || evidence.Alternative[i].FrequencyHz is null) { i++; continue; }
+            int first = i; double low = Pitch(evidence.Alternative[i].FrequencyHz!.Value), high = low; i++;
+            // A run grows only while its whole pitch range stays within .35 semitone. The frame
+            // that breaks the run is not consumed and starts the next one.
+            while (i < length && evidence.Alternative[i].Voiced && evidence.Alternative[i].FrequencyHz is { } h && Math.Max(high, Pitch(h)) - Math.Min(low, Pitch(h)) <= .35) { low = Math.Min(low, Pitch(h)); high = Math.Max(high, Pitch(h)); i++; }
+            int afterLast = i;
+            if (afterLast - first < 4) continue;
+            int[] gap = Enumerable.Range(first, afterLast - first).Where(j => evidence.EnergyEligible[j] && !protectedFrames[j]).ToArray();
+            if (gap.Length < 3) continue;
+            double[] sourcePitches = gap.Where(j => features.PitchFrames[j].Voiced && features.PitchFrames[j].FrequencyHz is not null).Select(j => Pitch(features.PitchFrames[j].FrequencyHz!.Value)).ToArray();
+            double sourceSupport = gap.Length == 0 ? 0 : (double)sourcePitches.Length / gap.Length;
+            double? spread = sourcePitches.Length == 0 ? null : sourcePitches.Max() - sourcePitches.Min();
+            double sourceMedian = Median(gap.Select(j => Pitch(evidence.Alternative[j].FrequencyHz!.Value)));
+            double? sForce = sourcePitches.Length == 0 ? null : Math.Abs(Median(sourcePitches) - sourceMedian);
+            bool octaveStructure = gap.Any(j => features.AttackSeconds.Any(t => Math.Abs(t - features.PitchFrames[j].TimeSeconds) <= .1));
+            // When base and alternative sit within .75 of 12 or 24 semitones apart, one tracker
+            // likely has an octave error, so the run is left alone.
+            if (sForce is { } curveForce && (Math.Abs(curveForce - 12) < .75 || Math.Abs(curveForce - 24) < .75)) continue;
+            // If the base curve already voices 90% of the run, spans at most .3 semitone and sits
+            // over .75 away, it is treated as a steady, differing note and kept.
+            if (sourceSupport >= .9 && spread is <= .3 && sForce is > .75) continue;
+            // Movement of .4 to 3 semitones over 15 or more frames with no nearby attack looks
+            // like a glide in the base curve, and filling would flatten it.
+            if (spread is > .4 && spread is < 3 && afterLast - first >= 15 && !octaveStructure) continue;
+            int[] unvoiced = gap.Where(j => !features.PitchFrames[j].Voiced).ToArray();
+            if (unvoiced.Length < 3) continue;
+            // Skip the run when median periodicity is below .55. Also skip it when under 60% of
+            // frames have support of at least 2 and the alternative is not clearly more probable,
+            // meaning a median ratio below 1.2 or a median lead below .003. The +.01 keeps the
+            // ratio finite when the base probability is zero: .05 against .02 gives .06/.03 = 2.
+            if (Median(gap.Select(j => evidence.Periodicity[j])) < .55 || (double)gap.Count(j => evidence.Support[j] >= 2) / gap.Length < .6 && (Median(gap.Select(j => (evidence.AlternativeProbability[j] + .01) / (evidence.BaseProbability[j] + .01))) < 1.2 || Median(gap.Select(j => evidence.AlternativeProbability[j] - evidence.BaseProbability[j])) < .003)) continue;
+            // Only stretches of at least three consecutive unvoiced frames are filled. Unvoiced
+            // frames 10, 11, 12 and 15 accept 10 to 12 but not 15.
+            for (int j = 0; j < unvoiced.Length;)
+            {
+                int spreadStart = j++;
+                while (j < unvoiced.Length && unvoiced[j] == unvoiced[j - 1] + 1) j++;
+                if (j - spreadStart < 3) continue;
+                for (int k = spreadStart; k < j; k++) accept[unvoiced[k]] = true;
+            }
+        }
+        // With nothing accepted, the input instance is returned unchanged.
+        if (!accept.Any(v => v)) return features;
+        var frames = features.PitchFrames.ToArray();
+        for (int i = 0; i < length; i++) if (accept[i]) frames[i] = evidence.Alternative[i];
+        return features with {PitchFrames = frames};
+    }
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CyroLix.App;
+
+public partial class App : Application
+{
+}
