@@ -19,3 +19,15 @@ public sealed record AnalysisDocument(
 
     public TimeAnnotation[] Annotations { get; init; } = [];
 }
+
+/// <summary>The original WAV as analysed; Sha256 is lower-case hex and is compared ignoring case.</summary>
+public sealed record AudioReference(string Path, string Sha256, double DurationSeconds, int SampleRate, int Channels, int SampleCount);
+
+/// <summary>One detected result; a ParameterProfile starting "local-" marks a section reanalysis.</summary>
+public sealed record DetectedRevision(string Id, string AppVersion, DateTimeOffset CreatedAt, NoteMap Map, string[] NoteIds)
+{
+    public string ParameterProfile { get; init; } = "";
+    public string? EngineBinarySha256 { get; init; }
+    public string? PitchWorkerSha256 { get; init; }
+    public System.Text.Json.JsonElement? Settings { get; init; }
+}

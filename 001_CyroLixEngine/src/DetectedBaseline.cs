@@ -19,7 +19,7 @@ public sealed record DetectedBaseline(NoteMap Map, string[] NoteIds)
                 baseline = new DetectedBaseline(revision.Map, revision.NoteIds);
             else
             {
-                if (revision.Settings is not { } s || !s.TryGetProperty("Scope", out var scope)
+                if (revision.Settings is not { } s || !s.TryGetProperty("scope", out var scope)
                     || !scope.TryGetProperty("Start", out var start) || !scope.TryGetProperty("End", out var end))
                     throw new InvalidDataException("Local detected revision has no usable scope provenance.");
                 baseline = Splice(baseline, new DetectedBaseline(revision.Map, revision.NoteIds), start.GetDouble(), end.GetDouble(), evidence: true);

@@ -17,3 +17,6 @@ public sealed class BendConfirmationRequiredException : Exception
 {
     public BendConfirmationRequiredException() : base("This change cuts or replaces incompatible bend(s). Remove only the affected bends from Edited? Original is preserved.") { }
 }
+
+/// <summary>A pitch step for nudging notes: (0, ±1) is a semitone, (±1, 0) an octave.</summary>
+public sealed record CyroLix(int Octaves, int Semitones);

@@ -31,7 +31,7 @@ public static class NoteEditor
         while(expanded);
         // With no baseline difference inside the widened range, the same state is returned and no
         // history entry is written.
-        if(!baseline.Changes(state.Map,state.NoteIds).Any(x=>x.StartSeconds<b&&x.EndSeconds>a))return state;
+        if(!baseline.Changes(state.Map,state.NoteIds).Any(x=>x.Start<b&&x.End>a))return state;
         var restored=DetectedBaseline.Splice(new(state.Map,state.NoteIds),baseline,a,b,false);
         var sources=Enumerable.Range(0,state.Map.Notes.Length).Where(i=>state.Map.Notes[i].StartSeconds<b&&state.Map.Notes[i].EndSeconds>a).ToArray();
         var resultIds=restored.Map.Notes.Select((n,i)=>(n,i)).Where(x=>x.n.StartSeconds<b&&x.n.EndSeconds>a).Select(x=>restored.NoteIds[x.i]).ToArray();
@@ -164,7 +164,7 @@ public static class NoteEditor
         var created=new NoteInterval(pitch,start,end,false);
         var id=Guid.NewGuid().ToString("N");
         var rows=state.Map.Notes.Select((n,i)=>(n,id:state.NoteIds[i],old:i))
-            .Append((created,id,-1)).OrderBy(x=>x.n.StartSeconds).ToArray();
+            .Append((n:created,id,old:-1)).OrderBy(x=>x.n.StartSeconds).ToArray();
         var positions=rows.Select((e,i)=>(e.old,i)).Where(x=>x.old>=0).ToDictionary(x=>x.old,x=>x.i);
         NoteMap map=state.Map with{Notes=rows.Select(e=>e.n).ToArray(),
             Bends=state.Map.Bends.Select(b=>b with{NoteIndex=positions[b.NoteIndex]}).ToArray()};

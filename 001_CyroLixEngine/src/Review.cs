@@ -44,7 +44,7 @@ public static class SectionReanalysis
             .Where(x => x.Start < scope.End && x.End > scope.Start).ToArray();
         if (changed.Length > 0)
             throw new InvalidDataException("This range has current manual changes: " +
-                string.Join(", ", changed.Take(4).Select(x => $"{x.Action} ({x.Start:0.###}–{x.End:0.###} s)")) +
+                string.Join(", ", changed.Take(4).Select(x => $"{x.Reason} ({x.Start:0.###}–{x.End:0.###} s)")) +
                 ". Restore detection from the map context menu or Undo those changes first.");
     }
 
@@ -251,3 +251,6 @@ public static class ResultValidator
         }
     }
 }
+
+/// <summary>The requested range, the note-aligned range it replaces and the padded audio context.</summary>
+public sealed record ReanalysisScope(double RequestedStart, double RequestedEnd, double Start, double End, double ContextStart, double ContextEnd);

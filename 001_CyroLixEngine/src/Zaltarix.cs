@@ -249,3 +249,175 @@ public static class ConservativePitchGaps
         return features with {PitchFrames = frames};
     }
 }
+
+/// <summary>Reads and writes `.zaltarix` analysis documents (JSON) and checks them against their audio.</summary>
+public static class AnalysisDocumentStore
+{
+    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
+
+    public static AnalysisDocument Create(string audioPath, int sampleRate, NoteMap map, string appVersion, string pitchWorkerPath, string? audioSha256 = null)
+    {
+        ResultValidator.Validate(map);
+        string full = Path.GetFullPath(audioPath);
+        WavInfo info = WavInfo.Read(full);
+        if (info.SampleRate != sampleRate) throw new InvalidDataException("The WAV changed during analysis.");
+        string[] ids = map.Notes.Select(_ => Guid.NewGuid().ToString("N")).ToArray();
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        DetectedRevision revision = new(Guid.NewGuid().ToString("N"), appVersion, now, map, ids)
+        {
+            ParameterProfile = SegmentationProfile.Balanced.Name.ToLowerInvariant(),
+            EngineBinarySha256 = HashAudio(typeof(NoteMap).Assembly.Location), PitchWorkerSha256 = HashAudio(pitchWorkerPath)
+        };
+        AudioReference audio = new(full, audioSha256 ?? HashAudio(full), info.DurationSeconds, info.SampleRate, 1, (int)Math.Round(info.DurationSeconds * info.SampleRate));
+        return new AnalysisDocument(AnalysisDocument.CurrentSchema, Guid.NewGuid().ToString("N"), now, now, appVersion, audio, [revision], map, ids, new MusicalGrid(), new DocumentView())
+            { Fretboard = FretboardEditor.SuggestInitial(map, ids) };
+    }
+
+    /// <summary>
+    /// Writes a temporary file beside the target and then replaces it, so a failed save leaves the
+    /// previous file whole.
+    /// </summary>
+    public static AnalysisDocument Save(string path, AnalysisDocument document, string audioPath)
+    {
+        string target = Path.GetFullPath(path);
+        AnalysisDocument saved = Upgrade(document) with { ModifiedAt = DateTimeOffset.UtcNow, Audio = document.Audio with { Path = Path.GetFullPath(audioPath) } };
+        Validate(saved);
+        string temporary = Path.Combine(Path.GetDirectoryName(target)!, "." + Path.GetFileName(target) + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            using (FileStream stream = File.Create(temporary)) JsonSerializer.Serialize(stream, saved, Options);
+            File.Move(temporary, target, true);
+        }
+        finally { File.Delete(temporary); }
+        return saved;
+    }
+
+    public static AnalysisDocument Load(string path)
+    {
+        AnalysisDocument? document;
+        try
+        {
+            using FileStream stream = File.OpenRead(path);
+            document = JsonSerializer.Deserialize<AnalysisDocument>(stream, Options);
+        }
+        catch (JsonException) { throw new InvalidDataException("This analysis file is damaged or not a CYROLIX analysis."); }
+        if (document is null) throw new InvalidDataException("This analysis file is damaged or not a CYROLIX analysis.");
+        document = Upgrade(document);
+        Validate(document);
+        return document;
+    }
+
+    /// <summary>The saved path when it exists, else a WAV of the same name beside the document.</summary>
+    public static string ResolveAudio(string documentPath, AudioReference audio)
+    {
+        if (File.Exists(audio.Path)) return audio.Path;
+        string beside = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(documentPath))!, Path.GetFileName(audio.Path.Replace('\\', '/')));
+        return File.Exists(beside) ? beside : audio.Path;
+    }
+
+    /// <summary>SHA-256 of the file as lower-case hex.</summary>
+    public static string HashAudio(string path, CancellationToken cancellation = default)
+    {
+        using FileStream stream = File.OpenRead(path);
+        using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        byte[] buffer = ArrayPool<byte>.Shared.Rent(1 << 20);
+        try
+        {
+            for (int read; (read = stream.Read(buffer, 0, buffer.Length)) > 0;)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                hash.AppendData(buffer, 0, read);
+            }
+        }
+        finally { ArrayPool<byte>.Shared.Return(buffer); }
+        return Convert.ToHexStringLower(hash.GetHashAndReset());
+    }
+
+    /// <summary>
+    /// Brings a schema 1 document to the current schema: it gains a string assignment, and lists
+    /// missing in the file become empty.
+    /// </summary>
+    public static AnalysisDocument Upgrade(AnalysisDocument document)
+    {
+        if (document.SchemaVersion is < 1 or > AnalysisDocument.CurrentSchema)
+            throw new InvalidDataException("This analysis was saved by an unsupported version.");
+        if (document.SchemaVersion == AnalysisDocument.CurrentSchema && document.Fretboard is not null) return document;
+        return document with
+        {
+            SchemaVersion = AnalysisDocument.CurrentSchema,
+            Fretboard = document.Fretboard ?? FretboardEditor.SuggestInitial(document.EffectiveMap, document.EffectiveNoteIds),
+            ManualEdits = document.ManualEdits ?? [], Confirmations = document.Confirmations ?? [], Annotations = document.Annotations ?? []
+        };
+    }
+
+    public static void Validate(AnalysisDocument document)
+    {
+        AudioReference? audio = document.Audio;
+        if (document.SchemaVersion != AnalysisDocument.CurrentSchema || string.IsNullOrWhiteSpace(document.Id) || audio is null ||
+            string.IsNullOrWhiteSpace(audio.Path) || audio.Sha256 is not { Length: 64 } || !audio.Sha256.All(char.IsAsciiHexDigit) ||
+            !double.IsFinite(audio.DurationSeconds) || audio.DurationSeconds <= 0 || audio.SampleRate is not (44100 or 48000) ||
+            audio.Channels != 1 || audio.SampleCount <= 0 || document.Revisions is not { Length: >= 1 and <= 11 } ||
+            document.EffectiveMap is null || document.EffectiveNoteIds is null || document.Grid is null || document.View is null ||
+            document.ManualEdits is null || document.Confirmations is null || document.Annotations is null)
+            throw new InvalidDataException("The analysis document is incomplete.");
+        foreach (DetectedRevision revision in document.Revisions)
+        {
+            if (revision?.Map is null || revision.NoteIds is null || revision.ParameterProfile is null) throw new InvalidDataException("The analysis document is incomplete.");
+            ResultValidator.Validate(revision.Map);
+            Identities(revision.Map, revision.NoteIds);
+        }
+        ResultValidator.Validate(document.EffectiveMap);
+        Identities(document.EffectiveMap, document.EffectiveNoteIds);
+        if (document.View.SelectedNote >= document.EffectiveNoteIds.Length) throw new InvalidDataException("The saved selection is outside the notes.");
+        document.Grid.Validate(document.EffectiveMap.DurationSeconds);
+        AnnotationEditor.Validate(document.Annotations, document.EffectiveMap.DurationSeconds);
+        if (document.Fretboard is not null) FretboardEditor.Validate(document.Fretboard, document.EffectiveMap, document.EffectiveNoteIds);
+        DetectedBaseline.From(document);
+    }
+
+    private static void Identities(NoteMap map, string[] ids)
+    {
+        if (ids.Length != map.Notes.Length || ids.Any(string.IsNullOrWhiteSpace) || ids.Distinct().Count() != ids.Length)
+            throw new InvalidDataException("Invalid note identities.");
+    }
+}
+
+/// <summary>
+/// An opened WAV: its mono samples, and a plain PCM16 copy at AnalysisPath that Dispose deletes.
+/// The original file is only read.
+/// </summary>
+public sealed class PreparedWav : IDisposable
+{
+    private readonly ReanalysisAudioSlice copy;
+    public string OriginalPath { get; }
+    public string AnalysisPath => copy.Path;
+    public WavInfo Info { get; }
+    public float[] Samples { get; }
+    public string Description => $"Mono PCM16 WAV · {SampleRate} Hz · {DurationSeconds:0.000} s";
+    public string Notice => "The original WAV is never changed.";
+    public double DurationSeconds => Info.DurationSeconds;
+    public int SampleRate => Info.SampleRate;
+    public int Channels => 1;
+    public int SampleCount => Samples.Length;
+
+    private PreparedWav(string path, WavInfo info, float[] samples, ReanalysisAudioSlice copy) => (OriginalPath, Info, Samples, this.copy) = (path, info, samples, copy);
+
+    public static PreparedWav Open(string path, CancellationToken cancellation = default)
+    {
+        string full = Path.GetFullPath(path);
+        WavInfo info = WavInfo.Read(full);
+        byte[] bytes = File.ReadAllBytes(full);
+        cancellation.ThrowIfCancellationRequested();
+        // WavInfo.Read has checked the chunks, so the first data chunk is found whole.
+        int offset = 12;
+        while (System.Text.Encoding.ASCII.GetString(bytes, offset, 4) != "data")
+            offset += 8 + BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(offset + 4)) + (bytes[offset + 4] & 1);
+        var samples = new float[BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(offset + 4)) / 2];
+        for (int i = 0; i < samples.Length; i++) samples[i] = BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(offset + 8 + i * 2)) / 32768f;
+        double duration = samples.Length / (double)info.SampleRate;
+        var copy = ReanalysisAudioSlice.Create(samples, info.SampleRate, new ReanalysisScope(0, duration, 0, duration, 0, duration), cancellation);
+        return new PreparedWav(full, info, samples, copy);
+    }
+
+    public void Dispose() => copy.Dispose();
+}

@@ -28,3 +28,7 @@ public sealed record ProbableBend(int NoteIndex, double MarkerTimeSeconds, doubl
     public bool IsManual { get; init; }
     public double? PreservedDetectedExcursion { get; init; }
 };
+
+public sealed record PitchFrame(double TimeSeconds, double? FrequencyHz, bool Voiced);
+public sealed record EnergyFrame(double TimeSeconds, double Rms);
+public sealed record FastPhraseRegion(double StartSeconds, double EndSeconds);
