@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         };
         MapView.SizeChanged += (_, _) => UpdatePitchScroll();
         // Tunnel routing runs the handler before the grid handles the press itself.
-        NotesGrid.AddHandler(PointerPressedEvent, NotesGrid_PointerPressed, RoutingStrategies.Tunnel);
+        NotesGrid.AddHandler(PointerPressedEvent, OnNotesGridPointerPressed, RoutingStrategies.Tunnel);
         NotesGrid.SelectionChanged += (_, _) =>
         {
             if (workspaceUpdating) return;

@@ -62,13 +62,12 @@ public partial class MainWindow : Window
             pending = null;
             playback = pendingPlayback;
             pendingPlayback = null;
-            Session.SetDocument(document, fullPath);
+            Session.Install(document, fullPath, document.Audio.Path);
             proposal = null;
-            pitchProcessingKey = null;
             originalAudioHash = hash;
             ClearGestureState();
             RestoreDocumentView();
-            Seek(seek, false, false);
+            Seek(seek);
             StatusLabel.Text = "Analysis opened with original WAV verification.";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException)
@@ -80,7 +79,7 @@ public partial class MainWindow : Window
             pendingPlayback?.Dispose();
             pending?.Dispose();
             documentBusy = false;
-            if (!closing) { UpdateControls(); RefreshPlayback(); RefreshDocumentView(); if (prepared != null) _ = RefreshPitchAsync(seek, true); }
+            if (!closing) { UpdateControls(); RefreshPlayback(); RefreshDocumentView(); }
         }
     }
 

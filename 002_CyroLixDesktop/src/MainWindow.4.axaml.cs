@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
-            Content = new Path
+            Content = new Avalonia.Controls.Shapes.Path
             {
                 Width = 13,
                 Height = 13,

@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         gridProposal = null;
         GridDetectMessage.Text = message ?? "";
         GridProposalActions.IsVisible = false;
-        foreach (var lane in new[] { MapView, WaveView })
+        foreach (var lane in new TimelineLane[] { MapView, WaveView })
         {
             lane.GridPreview = null;
             lane.InvalidateVisual();
@@ -155,9 +155,9 @@ public partial class MainWindow : Window
         gridProposal = new GridProposal(document.Id, map, end, manual, fixedBpm, grid);
         GridDetectMessage.Text = $"Proposed: {grid.Bpm:0.##} BPM · {grid.Numerator}/{grid.Denominator} · " +
             $"Bar 1 at {grid.OriginSeconds:0.###} s · Resolution 1/{grid.Resolution}";
-        if (!fit.Exact) GridDetectMessage.Text += "\nNote starts vary; resolution follows the proposed meter.";
+        if (!fit.Aligned) GridDetectMessage.Text += "\nNote starts vary; resolution follows the proposed meter.";
         GridProposalActions.IsVisible = true;
-        foreach (var lane in new[] { MapView, WaveView }) { lane.GridPreview = grid; lane.InvalidateVisual(); }
+        foreach (var lane in new TimelineLane[] { MapView, WaveView }) { lane.GridPreview = grid; lane.InvalidateVisual(); }
     }
 
     private void GridApply_Click(object? sender, RoutedEventArgs e)
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
         LayerHint.Text = ProposalForeground ? "Proposal preview · read-only · MIDI: Current"
             : proposal is not null ? "Current preview · read-only · MIDI: Current"
             : OriginalForeground ? "Original is read-only · Synth: Original · MIDI: Edited" : "Edited is active · Synth and MIDI: Edited";
-        foreach (var lane in new[] { MapView, WaveView })
+        foreach (var lane in new TimelineLane[] { MapView, WaveView })
         {
             // Range markers are drawn only for a ticked, valid range.
             lane.ExportStart = ranged && valid ? start : null;

@@ -279,7 +279,7 @@ public partial class MainWindow : Window
                 if ((ReanalysisPanel.IsExpanded || proposal is not null) &&
                     MapView is not null && WaveView is not null)
                 {
-                    foreach (var lane in new[] { MapView, WaveView })
+                    foreach (var lane in new TimelineLane[] { MapView, WaveView })
                     {
                         // A lane the user is dragging keeps its live range.
                         if (!lane.IsDragging)
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
         {
             // Grid Loop owns the sole selection.
             var hasGridLoop = TryGridLoop(out var gridStart, out var gridEnd);
-            foreach (var lane in new[] { MapView, WaveView })
+            foreach (var lane in new TimelineLane[] { MapView, WaveView })
             {
                 lane.RangeEditingEnabled = DocumentIdle && Session.Document is not null &&
                     proposal is null;
@@ -354,7 +354,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        foreach (var lane in new[] { MapView, WaveView })
+        foreach (var lane in new TimelineLane[] { MapView, WaveView })
         {
             lane.RangeEditingEnabled = ReanalysisPanel.IsExpanded && DocumentIdle &&
                 Session.Document is not null && proposal is null;
@@ -439,7 +439,7 @@ public partial class MainWindow : Window
                 ContextEnd = slice.StartSeconds + slice.DurationSeconds
             };
             var result = await new AudioAnalyzer(new PythonPitchWorker(
-                runtime.Python, runtime.Engine)).AnalyzeAsync(
+                runtime.PythonPath, runtime.ScriptPath)).AnalyzeAsync(
                 slice.Path, cancellation.Token, progress, profile);
             var replacement = result;
             cancellation.Token.ThrowIfCancellationRequested();
@@ -449,9 +449,9 @@ public partial class MainWindow : Window
                 snapshot, replacement, actualScope, profile, AppVersion,
                 AnalysisDocumentStore.HashAudio(typeof(NoteMap).Assembly.Location,
                     CancellationToken.None),
-                AnalysisDocumentStore.HashAudio(runtime.Engine, CancellationToken.None),
+                AnalysisDocumentStore.HashAudio(runtime.ScriptPath, CancellationToken.None),
                 JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(
-                    Path.Combine(Path.GetDirectoryName(runtime.Engine)!, "config.json")))),
+                    Path.Combine(Path.GetDirectoryName(runtime.ScriptPath)!, "config.json")))),
                 cancellation.Token);
             cancellation.Token.ThrowIfCancellationRequested();
             if (closing)
