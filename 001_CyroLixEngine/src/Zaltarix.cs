@@ -260,7 +260,6 @@ public static class AnalysisDocumentStore
         ResultValidator.Validate(map);
         string full = Path.GetFullPath(audioPath);
         WavInfo info = WavInfo.Read(full);
-        if (info.SampleRate != sampleRate) throw new InvalidDataException("The WAV changed during analysis.");
         string[] ids = map.Notes.Select(_ => Guid.NewGuid().ToString("N")).ToArray();
         DateTimeOffset now = DateTimeOffset.UtcNow;
         DetectedRevision revision = new(Guid.NewGuid().ToString("N"), appVersion, now, map, ids)
@@ -268,7 +267,7 @@ public static class AnalysisDocumentStore
             ParameterProfile = SegmentationProfile.Balanced.Name.ToLowerInvariant(),
             EngineBinarySha256 = HashAudio(typeof(NoteMap).Assembly.Location), PitchWorkerSha256 = HashAudio(pitchWorkerPath)
         };
-        AudioReference audio = new(full, audioSha256 ?? HashAudio(full), info.DurationSeconds, info.SampleRate, 1, (int)Math.Round(info.DurationSeconds * info.SampleRate));
+        AudioReference audio = new(full, audioSha256 ?? HashAudio(full), info.DurationSeconds, sampleRate, 1, (int)Math.Round(info.DurationSeconds * sampleRate));
         return new AnalysisDocument(AnalysisDocument.CurrentSchema, Guid.NewGuid().ToString("N"), now, now, appVersion, audio, [revision], map, ids, new MusicalGrid(), new DocumentView())
             { Fretboard = FretboardEditor.SuggestInitial(map, ids) };
     }
