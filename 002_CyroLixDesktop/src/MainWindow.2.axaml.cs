@@ -22,6 +22,7 @@ public partial class MainWindow : Window
         foreach (var lane in new TimelineLane[] { MapView, WaveView, AnnotationView, RulerView })
             lane.Viewport = viewport;
         WaveView.SeekRequested += Seek;
+        MapView.SeekRequested += Seek;
         WaveView.NoteSelected += i => SelectNote(i, WaveView.SelectionModifiers);
         // Selecting from the map never moves the time viewport.
         MapView.NoteSelected += i => SelectNote(i, MapView.SelectionModifiers, reveal: false);
