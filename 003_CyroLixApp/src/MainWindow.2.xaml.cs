@@ -243,6 +243,7 @@ public partial class MainWindow
         try
         {
             var selection = SelectedNotes; string action = button.Tag?.ToString() ?? "";
+            EditState Apply(bool removeBends) { EditCommand command = new(action, selection); return ApplyEditCommand(removeBends, ref command); }
             if (action == "merge")
             {
                 // SelectedNotes is sorted, so merge order follows time and not click order.
@@ -250,7 +251,7 @@ public partial class MainWindow
                 var selectedNotes = selection.Select(i => map!.Notes[i]).ToArray();
                 // Gaps are summed between neighbours, so notes 0–1 s and 1.2–2 s give 0.2 s.
                 double gaps = selectedNotes.Zip(selectedNotes.Skip(1), (a, b) => b.StartSeconds - a.EndSeconds).Sum();
-                if (MessageBox.Show(this, $"Merge {selection.Length} notes to MIDI {Bend()}?\nInterval: {selectedNotes[0].StartSeconds:0.###}–{selectedNotes[^1].EndSeconds:0.###} s.\nIncluded gaps: {gaps:0.###} s. One Undo restores all notes.", "Merge Edited notes", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+                if (MessageBox.Show(this, $"Merge {selection.Length} notes to MIDI {RequireEditPitch()}?\nInterval: {selectedNotes[0].StartSeconds:0.###}–{selectedNotes[^1].EndSeconds:0.###} s.\nIncluded gaps: {gaps:0.###} s. One Undo restores all notes.", "Merge Edited notes", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
             }
             EditState result;
             // The edit is tried without bend confirmation first. Only after the user agrees is it

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         media.Close();
         media = player;
         mediaReady = false;
-        playing = false;
+        playing = resume;
         segmentEnd = null;
         PlayButton.Content = "Play";
         player.MediaOpened += (_, _) =>
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
             {
                 // The segment end is clamped to the map duration. For example, stopAt 12.5 on a 10
                 // s map stops at 10.
-                segmentEnd = Math.Min(end, map!.Duration);
+                segmentEnd = Math.Min(end, map!.DurationSeconds);
                 media.Play();
                 PlayButton.Content = "Pause";
             }
@@ -216,8 +216,8 @@ public partial class MainWindow : Window
         end = info?.DurationSeconds ?? 0;
         if (info is null) return false;
         if (RangeEnabled.IsChecked != true) return true;
-        return TryParseSeconds(RangeStart.Text, out start)
-            && TryParseSeconds(RangeEnd.Text, out end)
+        return TryParseNumber(RangeStart.Text, out start)
+            && TryParseNumber(RangeEnd.Text, out end)
             && double.IsFinite(start) && double.IsFinite(end)
             && start >= 0 && start < end && end <= info.DurationSeconds;
     }
@@ -505,4 +505,70 @@ public partial class MainWindow : Window
     }
 
     private void Shortcuts_Click(object sender, RoutedEventArgs e) => ShowKeyboardShortcuts();
+
+    /// <summary>
+    /// Pause keeps segmentEnd, so callers that reopen playback can still read it; a new play or a
+    /// seek clears it.
+    /// </summary>
+    private void Pause()
+    {
+        media.Pause();
+        playing = false;
+        PlayButton.Content = "Play";
+    }
+
+    private void Seek(double seconds)
+    {
+        segmentEnd = null;
+        media.Position = TimeSpan.FromSeconds(seconds);
+        MapView.CursorSeconds = WaveView.CursorSeconds = AnnotationView.CursorSeconds = seconds;
+        TimeLabel.Text = $"{seconds:0.000} / {info?.DurationSeconds ?? 0:0.000} s";
+        RevealTime(seconds, seconds);
+    }
+
+    private void Play_Click(object sender, RoutedEventArgs e) => TogglePlayback(false);
+
+    /// <summary>
+    /// Space (returnOnStop) stops back at the cursor where its own playback began; the button and
+    /// range playback do not arm that return.
+    /// </summary>
+    private void TogglePlayback(bool returnOnStop)
+    {
+        if (!mediaReady || synthBusy) return;
+        if (playing)
+        {
+            Pause();
+            if (returnOnStop && spaceReturnOnStop) Seek(playbackStartSeconds);
+            spaceReturnOnStop = false;
+            return;
+        }
+        segmentEnd = null;
+        playbackStartSeconds = media.Position.TotalSeconds;
+        spaceReturnOnStop = returnOnStop;
+        media.Play();
+        playing = true;
+        PlayButton.Content = "Pause";
+    }
+
+    private void Stop_Click(object sender, RoutedEventArgs e)
+    {
+        if (synthBusy) return;
+        Pause();
+        playbackStartSeconds = 0;
+        spaceReturnOnStop = false;
+        Seek(0);
+    }
+
+    private void PlayNote_Click(object sender, RoutedEventArgs e)
+    {
+        if (!mediaReady || synthBusy || ActiveMap is not { } active || NotesGrid.SelectedItem is not NoteRow row) return;
+        var note = active.Notes[row.Index];
+        Seek(note.StartSeconds);
+        segmentEnd = note.EndSeconds;
+        playbackStartSeconds = note.StartSeconds;
+        spaceReturnOnStop = false;
+        media.Play();
+        playing = true;
+        PlayButton.Content = "Pause";
+    }
 }

@@ -357,8 +357,8 @@ public partial class MainWindow : Window
                 old[0].HoldEndSeconds == shape.HoldEndSeconds &&
                 old[0].ReturnEndSeconds == shape.ReturnEndSeconds) { ShowBendHandles(); return; }
             Func<bool, EditState> edit = confirmed => delete
-                ? NoteEditor.DeleteBend(CurrentEdit, index, confirmed)
-                : NoteEditor.SetManualBend(CurrentEdit, shape!, confirmed);
+                ? NoteEditor.RemoveBend(CurrentEdit, index, confirmed)
+                : NoteEditor.Bend(CurrentEdit, index, shape!.ExcursionSemitones, shape.RiseStartSeconds, shape.HoldStartSeconds, shape.HoldEndSeconds, shape.ReturnEndSeconds, confirmed);
             EditState state;
             // The first attempt is unconfirmed. The exception means a detected bend would be
             // replaced or removed, so the user is asked first.
@@ -481,4 +481,49 @@ public partial class MainWindow : Window
 
     private static void Add(ContextMenu m,string title,Action a,bool enabled)
     { var i=new MenuItem{Header=title,IsEnabled=enabled};i.Click+=(_,_)=>a();m.Items.Add(i); }
+
+    /// <summary>
+    /// Menu commands reuse the click path through a throwaway Button whose Tag carries the action,
+    /// after any dialog has set the pending edit fields.
+    /// </summary>
+    private Task Run(string action) { EditCommand_Click(new Button { Tag = action }, new RoutedEventArgs()); return Task.CompletedTask; }
+    private Task NudgeSelection(ZaltarixPose step) => Run(step switch { { Octaves: 0, Semitones: > 0 } => "up", { Octaves: 0 } => "down", { Octaves: > 0 } => "octaveUp", _ => "octaveDown" });
+    private Task SplitSelected(double? time, bool ask = false)
+    {
+        if (ask) { if (AskNumbers("Split at time", ("Time (s)", editSplitTime)) is not { } values) return Task.CompletedTask; time = values[0]; }
+        if (time is { } at) editSplitTime = at;
+        return Run(time is null ? "splitMiddle" : "split");
+    }
+    private bool AskPitch(string title)
+    {
+        if (AskNumbers(title, ("MIDI pitch (C4 = 60)", editPitch)) is not { } values) return false;
+        editPitch = (int)values[0];
+        return true;
+    }
+    private Task SetSelectedPitchAsync() => AskPitch("Set note pitch") ? Run("pitch") : Task.CompletedTask;
+    private Task JoinSelectedAsync() => AskPitch("Join notes") ? Run("merge") : Task.CompletedTask;
+    private Task SetSelectedBoundaryAsync()
+    {
+        if (AskNumbers("Set boundaries", ("Start (s)", editStart), ("End (s)", editEnd)) is not { } values) return Task.CompletedTask;
+        editStart = values[0]; editEnd = values[1];
+        return Run("bounds");
+    }
+    private Task DeleteSelectedAsync() => Run("delete");
+    /// <summary>Creates a note at the pending pitch that fills the gap from start to end.</summary>
+    private Task CreateAsync(double start, double end) { editStart = start; editEnd = end; return Run("create"); }
+    /// <summary>Double-click creation checks the length, so any value is kept here.</summary>
+    private Task CreateCustomLengthAsync()
+    {
+        if (AskNumbers("New note length", ("Length (s)", newNoteDuration)) is { } values) { newNoteDuration = values[0]; ShowStatus($"New notes: {newNoteDuration:0.###} s."); }
+        return Task.CompletedTask;
+    }
+    private Task RestoreRangeAsync(double start, double end) { RestoreDetection(start, end); return Task.CompletedTask; }
+    /// <summary>Opens Edit notes with bend handles for the one selected note, creating its bend when it has none.</summary>
+    private Task NoteBenderBridge()
+    {
+        if (ToolsPane.Visibility != Visibility.Visible) Tools_Click(this, new RoutedEventArgs());
+        ReanalysisPanel.IsExpanded = false; EditPanel.IsExpanded = true; EditPanel.BringIntoView();
+        BendCommand_Click(new Button { Tag = "set" }, new RoutedEventArgs());
+        return Task.CompletedTask;
+    }
 }

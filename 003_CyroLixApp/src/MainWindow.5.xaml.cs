@@ -93,5 +93,35 @@ public partial class MainWindow : Window
     };
     // Accepts either the invariant culture or the user's current culture.
     internal static bool TryParseNumber(string text, out double value) => double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value) || double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out value);
-    public sealed partial record NoteRow(int Index, string Pitch, double Start, double End, string Status);
+    private record struct EditCommand(string action, int[] selection);
+
+    /// <summary>
+    /// F1 and Esc work everywhere; the other keys only outside text fields. Esc ends any capture,
+    /// which cancels the range, edge, bend or annotation drag that holds it.
+    /// </summary>
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.F1) ShowKeyboardShortcuts();
+        else if (e.Key == Key.Escape) Mouse.Capture(null);
+        else if (Keyboard.FocusedElement is TextBox) return;
+        else if (e.Key == Key.Space && Keyboard.Modifiers == ModifierKeys.None) { if (!e.IsRepeat) TogglePlayback(true); }
+        else if (e.Key == Key.Home && Keyboard.Modifiers == ModifierKeys.None) { playbackStartSeconds = 0; Seek(0); }
+        else if (e.Key == Key.Z && Keyboard.Modifiers == ModifierKeys.Control) Undo_Click(this, e);
+        else if (e.Key == Key.Y && Keyboard.Modifiers == ModifierKeys.Control) Redo_Click(this, e);
+        else if (e.Key == Key.Delete && Keyboard.FocusedElement == AnnotationView) AnnotationDelete_Click(this, e);
+        else if (!HandleEditShortcut(e.Key, Keyboard.Modifiers)) return;
+        e.Handled = true;
+    }
+
+    private void ShowKeyboardShortcuts()
+    {
+        // Only one help window exists; a second request brings it forward.
+        if (shortcutsWindow is not null) { shortcutsWindow.Activate(); return; }
+        Window help = new() { Owner = this, Title = "Keyboard shortcuts", Width = 760, Height = 620, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        help.Content = new DataGrid { ItemsSource = ShortcutCatalog.Select(s => new { s.Area, s.Keys, s.Action }).ToArray(), IsReadOnly = true, HeadersVisibility = DataGridHeadersVisibility.Column };
+        help.KeyDown += (_, e) => { if (e.Key == Key.Escape) help.Close(); };
+        help.Closed += (_, _) => shortcutsWindow = null;
+        shortcutsWindow = help;
+        help.Show();
+    }
 }

@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             // start and end.
             ManualEdit last = next.Edits[^1];
             if (MessageBox.Show(this, $"Restore detected notes/bends in {last.AffectedStartSeconds:0.###}–{last.AffectedEndSeconds:0.###} s? Current corrections there are replaced. One Undo restores them.", "Restore detection", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
-            await PublishEditAsync(next, "Detected result restored.", addUndo: true);
+            await PublishEditAsync(next, "Detected result restored.", recordUndo: true);
         }
         catch (InvalidDataException ex) { ShowStatus("Restore rejected. " + ex.Message, true); }
     }
@@ -107,6 +107,24 @@ public partial class MainWindow : Window
         }
     }
     private void CloseReanalysisMode_Click(object sender, RoutedEventArgs e) { ReanalysisPanel.IsExpanded = false; UpdateExpressionControls(); }
+    /// <summary>Takes the range from the selected notes (or keeps the current one) and opens the panel.</summary>
+    private void RerunAnalysis_Click(object sender, RoutedEventArgs e)
+    {
+        if (ActiveMap is { } shown && SelectedNotes is { Length: > 0 } selection) { reanalysisStart = selection.Min(i => shown.Notes[i].StartSeconds); reanalysisEnd = selection.Max(i => shown.Notes[i].EndSeconds); }
+        ShowReanalysisPanel();
+    }
+    private void ReanalysisStart_Click(object sender, RoutedEventArgs e)
+    {
+        if (AskNumbers("Reanalysis range", ("Start (s)", reanalysisStart), ("End (s)", reanalysisEnd)) is not { } values) return;
+        reanalysisStart = values[0]; reanalysisEnd = values[1];
+        ShowReanalysisPanel();
+    }
+    private void ShowReanalysisPanel()
+    {
+        if (ToolsPane.Visibility != Visibility.Visible) Tools_Click(this, new RoutedEventArgs());
+        ReanalysisPanel.IsExpanded = true; ReanalysisPanel.BringIntoView();
+        ReanalysisScope_Changed(this, new RoutedEventArgs());
+    }
     private void PreviewReanalysisRange(double a, double b)
     {
         foreach (TimelineView view in new TimelineView[] { MapView, WaveView })
@@ -260,7 +278,7 @@ public partial class MainWindow : Window
         using CancellationTokenSource cancellation = new(TimeSpan.FromMinutes(5));
         analysisCancellation = cancellation;
         analysisWatch.Restart();
-        analysisStage = new AnalysisProgress(AnalysisStage.LoadingAudio);
+        analysisStage = new AnalysisProgress(AnalysisStage.Preparing);
         AnalysisProgressPanel.Visibility = Visibility.Visible;
         UpdateAnalysisProgress(); RefreshEditingView(); ShowStatus("Reanalyzing the highlighted section locally…");
         Progress<AnalysisProgress> progress = new(stage =>
@@ -347,7 +365,7 @@ public partial class MainWindow : Window
             // Accept runs first, so if it throws the proposal stays pending.
             EditState candidate = SectionReanalysis.Accept(document, reanalysisProposal);
             ClearProposal();
-            await PublishEditAsync(candidate, "Local reanalysis accepted as one Undo. Outside range preserved.", addUndo: true);
+            await PublishEditAsync(candidate, "Local reanalysis accepted as one Undo. Outside range preserved.", recordUndo: true);
         }
         catch (InvalidDataException ex) { ShowStatus("Proposal not accepted. " + ex.Message, true); }
     }

@@ -2,7 +2,9 @@ using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Threading;
 using CyroLix.Engine;
 using Microsoft.Win32;
 
@@ -51,6 +53,57 @@ public partial class MainWindow
     private NoteMap? regionSource;
     private (double, double, double, double)? cursorScope;
     private bool uiReady;
+    private System.Windows.Media.MediaPlayer media = new();
+    private MusicalGrid musicalGrid = new();
+    private readonly List<EditState> undoEdits = [], redoEdits = [];
+    private double newNoteDuration = .25;
+    private double reanalysisEnd;
+    /// <summary>The pending pitch, start, end and split time that edit commands read; FillEditFields sets them from the selected note.</summary>
+    private int editPitch = 60;
+    private double editEnd, editSplitTime;
+    private readonly System.Diagnostics.Stopwatch analysisWatch = new(), zoomFrameWatch = System.Diagnostics.Stopwatch.StartNew();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        ConfigureAnnotations(); ConfigureDocumentCommands(); ConfigureExpression(); ConfigureMapContextMenu(); ConfigureReanalysisRangeGestures();
+        Rulers.Map = MapView; Rulers.PitchScroll = PitchScroll;
+        MapView.NoteSelected += SelectNote; WaveView.NoteSelected += SelectNote; MapView.SeekRequested += Seek; WaveView.SeekRequested += Seek;
+        MapView.CreateRequested += CreateNoteAt; MapView.DeleteRequested += DeleteNoteAt; MapView.BoundaryResizeRequested += ResizeNoteBoundary;
+        // While the zoom thumb is dragged, Zoom_Changed only flags a resize; the tick flushes it at
+        // most every 50 ms and the release flushes the last one.
+        ZoomSlider.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler((_, _) => zoomDragging = true));
+        ZoomSlider.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, _) => { zoomDragging = false; FlushZoom(); }));
+        new DispatcherTimer(TimeSpan.FromMilliseconds(30), DispatcherPriority.Normal, (_, _) => Tick(), Dispatcher);
+        KeyDown += Window_KeyDown; Closing += Window_Closing;
+        uiReady = true;
+        ResetGrid(); ResetEditing(); UpdateButtons(); UpdateDocumentCaption();
+    }
+
+    private void Tick()
+    {
+        if (zoomPending && zoomFrameWatch.ElapsedMilliseconds >= 50) FlushZoom();
+        if (analysisStage is not null) UpdateAnalysisProgress();
+        if (closing || !mediaReady) return;
+        // Range and note playback stop at segmentEnd.
+        if (playing && segmentEnd is { } end && media.Position.TotalSeconds >= end) { Pause(); Seek(end); }
+        UpdateCursor();
+    }
+
+    /// <summary>
+    /// The first pass cancels the close and asks about running work and unsaved changes; once
+    /// approved it closes again, and that second pass releases the player, synth file and audio.
+    /// </summary>
+    private async void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+    {
+        if (closeApproved) { closing = true; analysisCancellation?.Cancel(); openCancellation?.Cancel(); synthCancellation?.Cancel(); media.Close(); DeleteSynth(); prepared?.Dispose(); return; }
+        e.Cancel = true;
+        if (documentBusy) { ShowStatus("Wait for the document operation to finish before closing.", true); return; }
+        if ((analysisCancellation ?? openCancellation ?? synthCancellation) is not null && MessageBox.Show(this, "Cancel the running operation and close?", "Operation running", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+        if (!await ConfirmDocumentReplacementAsync()) return;
+        closeApproved = true;
+        _ = Dispatcher.BeginInvoke(Close);
+    }
     /// <summary>
     /// Annotation edits are blocked while a reanalysis proposal is pending, or while any load,
     /// analysis, open or synthesis is running.
@@ -487,4 +540,64 @@ public partial class MainWindow
         }
         finally { input?.Dispose(); documentBusy = false; UpdateButtons(); }
     }
+
+    /// <summary>
+    /// Opens and analyses a WAV as a new, unsaved analysis. A cancelled or failed open or analysis
+    /// leaves the current analysis and its audio as they were.
+    /// </summary>
+    private async Task OpenAudioAsync(string path)
+    {
+        if (!DocumentCommandIdle || !await ConfirmDocumentReplacementAsync()) return;
+        PreparedWav? input = null;
+        using CancellationTokenSource opening = new(), cancellation = new(TimeSpan.FromMinutes(5));
+        openCancellation = opening;
+        UpdateButtons(); ShowStatus("Opening WAV locally…");
+        try
+        {
+            input = await Task.Run(() => PreparedWav.Open(path, opening.Token), opening.Token);
+            openCancellation = null; analysisCancellation = cancellation;
+            analysisWatch.Restart();
+            analysisStage = new AnalysisProgress(AnalysisStage.Preparing);
+            AnalysisProgressPanel.Visibility = Visibility.Visible;
+            UpdateAnalysisProgress(); UpdateButtons(); ShowStatus("Analyzing locally… " + input.Description + ". " + input.Notice);
+            Progress<AnalysisProgress> progress = new(stage =>
+            {
+                if (closing || analysisCancellation != cancellation) return;
+                analysisStage = stage; UpdateAnalysisProgress();
+            });
+            (string python, string analyzer) = FindRuntime();
+            NoteMap result = await new AudioAnalyzer(new PythonPitchWorker(python, analyzer)).AnalyzeAsync(input.AnalysisPath, cancellation.Token, progress);
+            AnalysisDocument created = await Task.Run(() => AnalysisDocumentStore.Create(path, input.Info.SampleRate, result, AppVersion, analyzer), cancellation.Token);
+            cancellation.Token.ThrowIfCancellationRequested();
+            if (closing) return;
+            analysisCancellation = null;
+            ApplyDocument(created, null, path, input);
+            input = null;
+            MarkDocumentDirty();
+            FileLabel.Text = Path.GetFileName(path); DetailLabel.Text = "Select a note to inspect its timing and bend estimate.";
+            ShowStatus($"{result.Notes.Length} notes · {result.Bends.Length} probable bends · {result.Diagnostics.Length} uncertain regions · {analysisWatch.Elapsed.TotalSeconds:0.0}s analysis. Original WAV unchanged.");
+        }
+        catch (OperationCanceledException) { if (!closing) ShowStatus("Opening or analysis cancelled. Current analysis unchanged."); }
+        catch (Exception ex) { if (!closing) ShowStatus("WAV could not be opened or analyzed. Current analysis unchanged. " + ex.Message, true); }
+        finally
+        {
+            input?.Dispose(); analysisWatch.Stop(); openCancellation = analysisCancellation = null; analysisStage = null;
+            if (!closing) { AnalysisProgressPanel.Visibility = Visibility.Collapsed; AnalysisStageLabel.Text = ""; UpdateButtons(); }
+        }
+    }
+    /// <summary>Analyses the current recording again as a new analysis, read afresh from its WAV.</summary>
+    private async void Analyze_Click(object sender, RoutedEventArgs e)
+    {
+        if (originalWavPath is null || !DocumentCommandIdle) return;
+        if (document is not null && MessageBox.Show(this, "Replace this analysis and its edits with a new full analysis? Original WAV is unchanged.", "Analyze again", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+        await OpenAudioAsync(originalWavPath);
+    }
+    /// <summary>One button cancels whichever of open, analysis or synth is running.</summary>
+    private void Cancel_Click(object sender, RoutedEventArgs e) { openCancellation?.Cancel(); analysisCancellation?.Cancel(); synthCancellation?.Cancel(); }
+    private static (string Python, string Analyzer) FindRuntime()
+    {
+        AnalysisRuntime.ConfigureCache();
+        return AnalysisRuntime.Resolve(AppContext.BaseDirectory);
+    }
+    private void UpdateAnalysisProgress() => AnalysisStageLabel.Text = analysisStage is { } stage ? $"Stage {stage.Index} of {stage.Total} — {stage.Name} · {analysisWatch.Elapsed.TotalSeconds:0.0}s elapsed" : "";
 }
