@@ -34,7 +34,7 @@ public partial class MainWindow
         if (!e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.Source is not Control source) return;
         var row = source as DataGridRow ?? source.GetVisualAncestors().OfType<DataGridRow>().FirstOrDefault();
         if (row?.DataContext is not NoteRow note || !e.GetCurrentPoint(NotesGrid).Properties.IsLeftButtonPressed) return;
-        SelectNote(note.Index, e.KeyModifiers & ~KeyModifiers.Control, true);
+        SelectNote(note.Index, e.KeyModifiers, true);
         e.Handled = true;
     }
 
