@@ -75,7 +75,8 @@ public partial class MainWindow
         ZoomSlider.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler((_, _) => zoomDragging = true));
         ZoomSlider.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, _) => { zoomDragging = false; FlushZoom(); }));
         new DispatcherTimer(TimeSpan.FromMilliseconds(30), DispatcherPriority.Normal, (_, _) => Tick(), Dispatcher);
-        KeyDown += Window_KeyDown; Closing += Window_Closing;
+        // Keys are taken on the tunnelling pass, before the table and the scrollers use arrows and Home.
+        PreviewKeyDown += Window_KeyDown; Closing += Window_Closing;
         uiReady = true;
         ResetGrid(); ResetEditing(); UpdateButtons(); UpdateDocumentCaption();
     }
