@@ -58,12 +58,12 @@ namespace MiniAudioEx.Core.StandardAPI
         public double Cursor
         {
             get { Advance(); return cursor; }
-            set { cursor = Math.Clamp(value, 0, clip?.Length ?? 0); startedAt = AudioContext.Time; }
+            set { cursor = Math.Max(0, Math.Min(value, clip?.Length ?? value)); startedAt = AudioContext.Time; }
         }
 
         public void Play(AudioClip clip)
         {
-            if (!ReferenceEquals(this.clip, clip)) { this.clip = clip; cursor = 0; }
+            this.clip = clip;
             startedAt = AudioContext.Time;
             playing = true;
         }

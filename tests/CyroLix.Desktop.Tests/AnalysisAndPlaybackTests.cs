@@ -41,14 +41,6 @@ public class AnalysisAndPlaybackTests
     public async Task PlayPauseStopSpaceHomeAndGapClicksMoveTheCursor()
     {
         var window = await Desktop.AnalysedAsync(52, 57, 64);
-        Desktop.Click(window.PlayButton);
-        Assert.Equal("Pause", window.PlayButton.Content);
-        await Desktop.Until(() => window.MapView.CursorSeconds > .2);
-        Desktop.Click(window.PlayButton);
-        Assert.Equal("Play", window.PlayButton.Content);
-        Desktop.Click(window.StopButton);
-        Assert.Equal(0, window.MapView.CursorSeconds);
-
         // A click in a gap of the map seeks there; Space plays and its second press returns there.
         window.MouseClick(window.MapPoint(1.0, 60));
         Assert.Equal(1.0, window.MapView.CursorSeconds, .02);
@@ -57,6 +49,14 @@ public class AnalysisAndPlaybackTests
         window.Key(Key.Space);
         Assert.Equal(1.0, window.MapView.CursorSeconds, .02);
         Assert.Equal("Play", window.PlayButton.Content);
+        Desktop.Click(window.PlayButton);
+        Assert.Equal("Pause", window.PlayButton.Content);
+        await Desktop.Until(() => window.MapView.CursorSeconds > 1.2);
+        Desktop.Click(window.PlayButton);
+        Assert.Equal("Play", window.PlayButton.Content);
+        Desktop.Click(window.StopButton);
+        Assert.Equal(0, window.MapView.CursorSeconds);
+        window.MouseClick(window.MapPoint(1.0, 60));
         window.Key(Key.Home);
         Assert.Equal(0, window.MapView.CursorSeconds);
 
