@@ -17,7 +17,7 @@ public sealed class App : Application
         Styles.Add(new StyleInclude(new Uri("avares://CyroLix.Desktop/")) { Source = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml") });
         Styles.Add(new Style(x => x.OfType<TextBlock>().Class("secondary"))
         {
-            Setters = { new Setter(TextBlock.ForegroundProperty, new SolidColorBrush(Color.Parse("#A6B3C6"))) }
+            Setters = { new Setter(TextBlock.ForegroundProperty, new SolidColorBrush(Color.Parse("#A6B3C6"))), new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap) }
         });
     }
 
