@@ -60,13 +60,16 @@ public class DocumentTests
     }
 
     [AvaloniaFact]
-    public async Task ClosingWithUnsavedChangesAsksFirst()
+    public async Task ClosingAsksAboutUnsavedChangesAndRunningWork()
     {
         var window = await Desktop.AnalysedAsync(52);
         window.Close();
         await window.Answer("Cancel");
         Assert.True(window.IsVisible);
+        Desktop.Click(window.AnalyzeButton);
+        await window.Answer("Analyze");
         window.Close();
+        await window.Answer("Close");
         await window.Answer("Discard");
         await Desktop.Until(() => !window.IsVisible);
     }
