@@ -222,4 +222,88 @@ public class Part2JobTests
         window.Key(Key.F1);
         Assert.NotSame(help, Assert.IsType<KeyboardShortcutsWindow>(Assert.Single(window.OwnedWindows)));
     }
+
+    [AvaloniaFact]
+    public async Task GridDetectSaysWhatIsMissingAndAProposalGoesStaleWhenItsSettingsChange()
+    {
+        var window = await Desktop.AnalysedAsync(52, 57, 64);
+        window.GridPanel.IsExpanded = true;
+        window.Click("Detect");
+        Assert.Equal("Draw a loop or enter its start and end first.", window.GridDetectMessage.Text);
+        window.GridDrawLoop.IsChecked = true;
+        window.GridLoopStart.Value = .3m; window.GridLoopEnd.Value = 1.2m; // 3.6 sixteenths at 60 BPM
+        window.Click("Detect");
+        Assert.Equal("No clear fit. The grid was kept as is.", window.GridDetectMessage.Text);
+        window.GridLoopEnd.Value = 1.3m; // four sixteenths: one bar of 1/4, the notes off its grid
+        window.Click("Detect");
+        Assert.Equal("Proposed: 60 BPM · 1/4 · Bar 1 at 0.3 s · Resolution 1/4\nNote starts vary; resolution follows the proposed meter.", window.GridDetectMessage.Text);
+        window.GridBpm.Value = 61;
+        Assert.Equal("Loop or settings changed. Run Detect again.", window.GridDetectMessage.Text);
+        Assert.False(window.GridProposalActions.IsVisible);
+        Assert.Null(window.WaveView.GridPreview);
+    }
+
+    [AvaloniaFact]
+    public async Task ReanalysisRefusesARangeWithManualEditsAndADiscardedProposalChangesNothing()
+    {
+        var window = await Desktop.AnalysedAsync(52, 57, 64);
+        window.SelectNote(0);
+        window.Key(Key.Up);
+        await Desktop.Until(() => window.Pitches()[0] == 53);
+        window.ReanalysisPanel.IsExpanded = true;
+        window.ReanalysisStart.Value = .2m; window.ReanalysisEnd.Value = .7m;
+        Desktop.Click(window.ReanalyzeButton);
+        Assert.StartsWith("This range has current manual changes: ", window.StatusLabel.Text);
+        Assert.False(window.ProposalBanner.IsVisible);
+        window.ReanalysisStart.Value = 1.15m; window.ReanalysisEnd.Value = 1.6m;
+        Desktop.Click(window.ReanalyzeButton);
+        await Desktop.Until(() => window.ProposalBanner.IsVisible, 60);
+        Assert.False(window.UndoButton.IsEnabled);
+        Desktop.Click(window.DiscardProposalButton);
+        Assert.Equal("Proposal discarded. Current analysis unchanged.", window.StatusLabel.Text);
+        Assert.Equal([53, 57, 64], window.Pitches());
+        Assert.Single(window.Session.Document!.Revisions);
+    }
+
+    [AvaloniaFact]
+    public async Task AnExportRangeOutsideTheRecordingDisablesExportAndItsMarkers()
+    {
+        var window = await Desktop.AnalysedAsync(52);
+        window.ExportRangeEnabled.IsChecked = true;
+        Assert.Equal(0, window.WaveView.ExportStart);
+        window.ExportRangeEnd.Text = "9";
+        Assert.Equal("Enter a valid range inside the recording", window.ExportRangeHint.Text);
+        Assert.False(window.ExportButton.IsEnabled);
+        Assert.False(window.PlayRangeButton.IsEnabled);
+        Assert.Null(window.WaveView.ExportStart);
+        Assert.Throws<InvalidDataException>(() => window.ExportMidiData());
+        window.ExportRangeEnabled.IsChecked = false;
+        Assert.Equal("Full clip export", window.ExportRangeHint.Text);
+        Assert.True(window.ExportButton.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task CtrlClickedNotesChangeStringsTogetherAndOneUnplayableDestinationStopsThemAll()
+    {
+        var window = await Desktop.AnalysedAsync(52, 57);
+        var roll = window.GuitarView; var notes = window.MapView.Map!.Notes;
+        int String(int i) => window.Session.Document!.Fretboard.Assignments.Single(a => a.NoteId == window.Session.Document.EffectiveNoteIds[i]).StringIndex!.Value;
+        Point At(int i, int row) => Lane(window, roll, (notes[i].StartSeconds + notes[i].EndSeconds) / 2, roll.StringY(row));
+        void DragNote0(int row)
+        {
+            Thread.Sleep(600);
+            window.MouseDown(At(0, String(0)), MouseButton.Left); window.UpdateLayout();
+            window.MouseMove(At(0, row)); window.MouseUp(At(0, row), MouseButton.Left);
+        }
+        window.UpdateLayout();
+        window.MouseClick(At(0, String(0)));
+        window.MouseClick(At(1, String(1)), MouseButton.Left, RawInputModifiers.Control);
+        Assert.Equal([0, 1], window.MapView.SelectedIndexes.Order());
+        var (a, b) = (String(0), String(1));
+        DragNote0(a + 1);
+        Assert.Equal((a + 1, b + 1), (String(0), String(1)));
+        DragNote0(0);
+        Assert.Equal((a + 1, b + 1), (String(0), String(1)));
+        Assert.StartsWith("String change cancelled", window.StatusLabel.Text);
+    }
 }
