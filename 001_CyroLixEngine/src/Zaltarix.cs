@@ -367,7 +367,8 @@ public static class AnalysisDocumentStore
         }
         ResultValidator.Validate(document.EffectiveMap);
         Identities(document.EffectiveMap, document.EffectiveNoteIds);
-        if (document.View.SelectedNote >= document.EffectiveNoteIds.Length) throw new InvalidDataException("The saved selection is outside the notes.");
+        // The selection counts the notes of the layer in front: Revisions[0] holds the Original notes.
+        if (document.View.SelectedNote >= (document.View.OriginalForeground ? document.Revisions[0].NoteIds : document.EffectiveNoteIds).Length) throw new InvalidDataException("The saved selection is outside the notes.");
         document.Grid.Validate(document.EffectiveMap.DurationSeconds);
         AnnotationEditor.Validate(document.Annotations, document.EffectiveMap.DurationSeconds);
         if (document.Fretboard is not null) FretboardEditor.Validate(document.Fretboard, document.EffectiveMap, document.EffectiveNoteIds);

@@ -62,6 +62,7 @@ public partial class MainWindow : Window
             MapView.Map = null;
             MapView.MeasuredPitchCurve = null;
             MapView.GhostMap = null;
+            RefreshGuitarView();
             MapView.Duration = prepared.Info.DurationSeconds;
             MapView.CursorSeconds = 0;
             LoadWorkspace();

@@ -31,25 +31,32 @@ public partial class MainWindow : Window
             // The window can close during any await, so each resume checks closing before touching
             // shared state.
             if (closing) return;
-            // The hash is compared case-insensitively, and a changed WAV is rejected before any of
-            // it is decoded.
-            string hash = await Task.Run(() => AnalysisDocumentStore.HashAudio(document.Audio.Path));
-            if (!string.Equals(hash, document.Audio.Sha256, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("Original WAV changed since this analysis was saved.");
-            pending = await Task.Run(() => PreparedWav.Open(document.Audio.Path));
-            // Written as a negated <= so that a NaN duration on either side also fails the check,
-            // because every comparison with NaN is false.
-            if (!(Math.Abs(pending.DurationSeconds - document.Audio.DurationSeconds) <= .001) ||
-                pending.SampleRate != document.Audio.SampleRate || pending.Channels != document.Audio.Channels ||
-                pending.SampleCount != document.Audio.SampleCount)
-                throw new InvalidDataException("The WAV header does not match the analysis.");
-            // A playback failure is ignored. The document still opens and playback stays null.
-            try { pendingPlayback = await Task.Run(() => PlaybackFactory(document.Audio.Path)); }
-            catch (Exception) { }
+            // A moved WAV is looked for beside the analysis. When none is found, the analysis opens
+            // without audio and asks for a relink.
+            string audioPath = AnalysisDocumentStore.ResolveAudio(fullPath, document.Audio);
+            string? hash = null;
+            if (File.Exists(audioPath))
+            {
+                // The hash is compared case-insensitively, and a changed WAV is rejected before any
+                // of it is decoded.
+                hash = await Task.Run(() => AnalysisDocumentStore.HashAudio(audioPath));
+                if (!string.Equals(hash, document.Audio.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("Original WAV changed since this analysis was saved.");
+                pending = await Task.Run(() => PreparedWav.Open(audioPath));
+                // Written as a negated <= so that a NaN duration on either side also fails the check,
+                // because every comparison with NaN is false.
+                if (!(Math.Abs(pending.DurationSeconds - document.Audio.DurationSeconds) <= .001) ||
+                    pending.SampleRate != document.Audio.SampleRate || pending.Channels != document.Audio.Channels ||
+                    pending.SampleCount != document.Audio.SampleCount)
+                    throw new InvalidDataException("The WAV header does not match the analysis.");
+                // A playback failure is ignored. The document still opens and playback stays null.
+                try { pendingPlayback = await Task.Run(() => PlaybackFactory(audioPath)); }
+                catch (Exception) { }
+            }
             if (closing) return;
             // A saved cursor beyond the audio is pulled back. For example, 12.5 s on a 10 s WAV
             // seeks to 10 s.
-            seek = Math.Clamp(document.View.CursorSeconds, 0, pending.DurationSeconds);
+            seek = Math.Clamp(document.View.CursorSeconds, 0, document.Audio.DurationSeconds);
             // The old playback and synth source are released before the old prepared WAV. The new
             // objects are adopted only after every check has passed, so a failed open leaves the
             // current document untouched.
@@ -62,13 +69,14 @@ public partial class MainWindow : Window
             pending = null;
             playback = pendingPlayback;
             pendingPlayback = null;
-            Session.Install(document, fullPath, document.Audio.Path);
+            Session.Install(document, fullPath, audioPath);
             proposal = null;
             originalAudioHash = hash;
             ClearGestureState();
             RestoreDocumentView();
             Seek(seek);
-            StatusLabel.Text = "Analysis opened with original WAV verification.";
+            StatusLabel.Text = prepared != null ? "Analysis opened with original WAV verification." :
+                "Original WAV not found. Relink WAV for original playback; saved notes can still use Synth and MIDI.";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException)
         {

@@ -195,7 +195,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// If both fields still equal the pointer-drawn range compared as decimals, the drawn doubles
-    /// are returned unchanged. Otherwise the field values win, and an empty field counts as 0.
+    /// are returned unchanged. Otherwise the field values win, and an empty field counts as 0. An
+    /// end field equal to the clip's duration as a decimal is the clip's end.
     /// </summary>
     private (double Start, double End) SelectedRange()
     {
@@ -204,7 +205,7 @@ public partial class MainWindow : Window
             ReanalysisEnd.Value == (decimal)range.End
             ? range
             : ((double)(ReanalysisStart.Value ?? 0),
-               (double)(ReanalysisEnd.Value ?? 0));
+               ReanalysisEnd.Value == (decimal)viewport.Duration ? viewport.Duration : (double)(ReanalysisEnd.Value ?? 0));
     }
 
     private ReanalysisScope SelectedReanalysisScope()

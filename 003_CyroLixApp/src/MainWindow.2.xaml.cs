@@ -227,7 +227,7 @@ public partial class MainWindow
         double position = MapView.CursorSeconds; bool wasPlaying = playing; bool wasSegment = PlaybackMode.SelectedIndex == 1; double? target = segmentEnd;
         if (wasSegment) { Pause(); media.Close(); mediaReady = false; DeleteSynth(); }
         map = result.Map;
-        document = document! with { EffectiveMap = result.Map, EffectiveNoteIds = result.NoteIds, ManualEdits = result.Edits, Confirmations = result.Confirmations, Annotations = result.Annotations, Revisions = result.Revisions ?? document.Revisions };
+        document = document! with { EffectiveMap = result.Map, EffectiveNoteIds = result.NoteIds, ManualEdits = result.Edits, Confirmations = result.Confirmations, Annotations = result.Annotations, Revisions = result.Revisions ?? document.Revisions, Fretboard = FretboardEditor.Reconcile(document.Fretboard, result.Map, result.NoteIds) };
         RefreshEditingView();
         MarkDocumentDirty();
         // RefreshEditingView cleared the selection, so rows are reselected by note id in the new

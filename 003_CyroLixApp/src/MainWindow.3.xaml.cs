@@ -71,6 +71,8 @@ public partial class MainWindow : Window
         player.MediaFailed += (_, e) =>
         {
             if (!ReferenceEquals(media, player)) return;
+            playing = false;
+            PlayButton.Content = "Play";
             UpdateButtons();
             ShowStatus("Audio playback unavailable for this WAV. " + e.ErrorException?.Message, true);
         };

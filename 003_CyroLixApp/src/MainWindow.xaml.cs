@@ -101,6 +101,10 @@ public partial class MainWindow
         e.Cancel = true;
         if (documentBusy) { ShowStatus("Wait for the document operation to finish before closing.", true); return; }
         if ((analysisCancellation ?? openCancellation ?? synthCancellation) is not null && MessageBox.Show(this, "Cancel the running operation and close?", "Operation running", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+        // Once approved, the running work is cancelled and allowed to end, so Save in the next
+        // prompt can run.
+        analysisCancellation?.Cancel(); openCancellation?.Cancel(); synthCancellation?.Cancel();
+        while ((analysisCancellation ?? openCancellation ?? synthCancellation) is not null || synthBusy) await Task.Delay(50);
         if (!await ConfirmDocumentReplacementAsync()) return;
         closeApproved = true;
         _ = Dispatcher.BeginInvoke(Close);

@@ -96,4 +96,17 @@ public class AnalysisAndPlaybackTests
         Desktop.Click(window.PlayButton);
         Assert.Equal("Pause", window.PlayButton.Content);
     }
+
+    [AvaloniaFact]
+    public async Task OpeningAnotherWavClearsTheGuitarRollWithTheMap()
+    {
+        var window = await Desktop.AnalysedAsync(52, 57);
+        Assert.StartsWith("String ", window.GuitarView.PositionDescription(0));
+        var opening = window.OpenAudioAsync(Desktop.Render(60));
+        await window.Answer("Discard");
+        await Desktop.Until(() => window.MapView.Map is null);
+        Desktop.Click(window.CancelButton);
+        await opening;
+        Assert.Equal("", window.GuitarView.PositionDescription(0));
+    }
 }

@@ -87,4 +87,30 @@ public class DocumentTests
         await Desktop.Until(() => window.Session.Document is null);
         Assert.Equal([51], AnalysisDocumentStore.Load(path).EffectiveMap.Notes.Select(n => n.Pitch));
     }
+
+    [AvaloniaFact]
+    public async Task AnAnalysisWhoseWavMovedTakesTheWavBesideItOrOpensWithoutAudioForARelink()
+    {
+        var window = await Desktop.AnalysedAsync(52, 57);
+        var wav = window.Session.AudioPath!;
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var path = Path.Combine(folder, "riff.zaltarix");
+        Assert.True(await window.SaveToPathAsync(path));
+        var beside = Path.Combine(folder, "riff.wav");
+        File.Move(wav, beside);
+        var reopened = Desktop.Open();
+        await reopened.OpenDocumentAsync(path);
+        Assert.Equal("Analysis opened with original WAV verification.", reopened.StatusLabel.Text);
+        Assert.Equal(beside, reopened.Session.AudioPath);
+
+        var moved = Path.Combine(Directory.CreateTempSubdirectory().FullName, "riff.wav");
+        File.Move(beside, moved);
+        reopened = Desktop.Open();
+        await reopened.OpenDocumentAsync(path);
+        Assert.Equal([52, 57], reopened.Pitches());
+        Assert.StartsWith("Original WAV not found. Relink WAV", reopened.StatusLabel.Text);
+        Assert.True(await reopened.RelinkAsync(moved));
+        Assert.True(await reopened.SaveToPathAsync(path));
+        Assert.Equal(moved, AnalysisDocumentStore.Load(path).Audio.Path);
+    }
 }

@@ -266,6 +266,21 @@ public class Part2JobTests
     }
 
     [AvaloniaFact]
+    public async Task AShortClipReanalysesThePanelsWholeClipDefault()
+    {
+        // 3.7999773 s: a length that a decimal rounds past the clip's end.
+        var path = Path.Combine(Directory.CreateTempSubdirectory("cyrolix-desktop-").FullName, "short.wav");
+        SynthRenderer.Render(new PerformanceSequence(167579 / 44100.0, [new(52, .3, 1.4, []), new(57, 1.8, 3.2, [])]), path);
+        var window = Desktop.Open();
+        await window.OpenAudioAsync(path);
+        window.ReanalysisPanel.IsExpanded = true;
+        Assert.Equal(0m, window.ReanalysisStart.Value);
+        Assert.True(window.ReanalysisEnd.Value > 3.79m);
+        Desktop.Click(window.ReanalyzeButton);
+        await Desktop.Until(() => window.ProposalBanner.IsVisible, 60);
+    }
+
+    [AvaloniaFact]
     public async Task AnExportRangeOutsideTheRecordingDisablesExportAndItsMarkers()
     {
         var window = await Desktop.AnalysedAsync(52);

@@ -84,6 +84,23 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void TheSavedSelectionCountsTheNotesOfTheLayerInFront()
+    {
+        var document = Create(out string wav);
+        var deleted = NoteEditor.Delete(Fixtures.State(document.EffectiveMap) with { NoteIds = document.EffectiveNoteIds }, [2]);
+        var edited = document with
+        {
+            EffectiveMap = deleted.Map, EffectiveNoteIds = deleted.NoteIds, ManualEdits = deleted.Edits,
+            Fretboard = FretboardEditor.Reconcile(document.Fretboard, deleted.Map, deleted.NoteIds)
+        };
+        string path = Path.Combine(folder, "original.zaltarix");
+        AnalysisDocumentStore.Save(path, edited with { View = edited.View with { OriginalForeground = true, SelectedNote = 2 } }, wav);
+        Assert.Equal(2, AnalysisDocumentStore.Load(path).View.SelectedNote);
+        Assert.Throws<InvalidDataException>(() => AnalysisDocumentStore.Validate(edited with { View = edited.View with { OriginalForeground = true, SelectedNote = 3 } }));
+        Assert.Throws<InvalidDataException>(() => AnalysisDocumentStore.Validate(edited with { View = edited.View with { SelectedNote = 2 } }));
+    }
+
+    [Fact]
     public void UpgradeGivesOlderDocumentsStringsAndValidateRejectsBrokenOnes()
     {
         var document = Create(out _);
