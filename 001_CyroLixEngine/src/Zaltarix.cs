@@ -262,7 +262,9 @@ public static class AnalysisDocumentStore
         WavInfo info = WavInfo.Read(full);
         string[] ids = map.Notes.Select(_ => Guid.NewGuid().ToString("N")).ToArray();
         DateTimeOffset now = DateTimeOffset.UtcNow;
-        DetectedRevision revision = new(Guid.NewGuid().ToString("N"), appVersion, now, map, ids)
+        // The revision keeps its own NoteMap object, so Original and Edited are told apart as they
+        // are in a reopened analysis.
+        DetectedRevision revision = new(Guid.NewGuid().ToString("N"), appVersion, now, map with { }, ids)
         {
             ParameterProfile = SegmentationProfile.Balanced.Name.ToLowerInvariant(),
             EngineBinarySha256 = HashAudio(typeof(NoteMap).Assembly.Location), PitchWorkerSha256 = HashAudio(pitchWorkerPath)

@@ -193,10 +193,11 @@ public partial class MainWindow
     {
         if (document == null) return;
         // Selected ids are read before the document changes, because the grid indexes still refer
-        // to the old EffectiveNoteIds. Undo, redo and map-preserving edits keep the current
+        // to the old ids of the layer in front: Revisions[0] with Original in front, else
+        // EffectiveNoteIds. Undo, redo and map-preserving edits keep the current
         // selection. A map-changing edit selects the last edit's result notes, or nothing if there
         // are no edits.
-        string[] selectedIds = !recordUndo || ReferenceEquals(result.Map, map) ? SelectedNotes.Select(i => document!.EffectiveNoteIds[i]).ToArray() : result.Edits.LastOrDefault()?.ResultNoteIds ?? Array.Empty<string>();
+        string[] selectedIds = !recordUndo || ReferenceEquals(result.Map, map) ? SelectedNotes.Select(i => (OriginalForeground ? document!.Revisions[0].NoteIds : document!.EffectiveNoteIds)[i]).ToArray() : result.Edits.LastOrDefault()?.ResultNoteIds ?? Array.Empty<string>();
         if (recordUndo)
         {
             undoEdits.Add(CurrentEdit);
@@ -217,7 +218,7 @@ public partial class MainWindow
             {
                 RefreshEditingView();
                 if (NotesGrid.ItemsSource is NoteRow[] restoredRows)
-                    foreach (NoteRow row in restoredRows.Where(r => selectedIds.AsSpan().Contains(document.EffectiveNoteIds[r.Index]))) NotesGrid.SelectedItems.Add(row);
+                    foreach (NoteRow row in restoredRows.Where(r => selectedIds.AsSpan().Contains((OriginalForeground ? document.Revisions[0].NoteIds : document.EffectiveNoteIds)[r.Index]))) NotesGrid.SelectedItems.Add(row);
             }
             else { RefreshAnnotations(); }
             // This returns early, so playback is left running and the Original/WAV note is

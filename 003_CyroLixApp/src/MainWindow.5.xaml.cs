@@ -103,7 +103,8 @@ public partial class MainWindow : Window
     {
         if (e.Key == Key.F1) ShowKeyboardShortcuts();
         else if (e.Key == Key.Escape) Mouse.Capture(null);
-        else if (Keyboard.FocusedElement is TextBox) return;
+        // A focused ComboBox or its open dropdown keeps its own keys.
+        else if (Keyboard.FocusedElement is TextBox or ComboBox or ComboBoxItem) return;
         else if (e.Key == Key.Space && Keyboard.Modifiers == ModifierKeys.None) { if (!e.IsRepeat) TogglePlayback(true); }
         else if (e.Key == Key.Home && Keyboard.Modifiers == ModifierKeys.None) { playbackStartSeconds = 0; Seek(0); }
         else if (e.Key == Key.Z && Keyboard.Modifiers == ModifierKeys.Control) Undo_Click(this, e);
