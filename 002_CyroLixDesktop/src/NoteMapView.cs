@@ -87,7 +87,7 @@ public sealed class NoteMapView : TimelineLane
             // apart. At 5 px per semitone, every third is labelled.
             if (ShowPitchLines)dc.DrawLine(lane, new Point(Left,y1),new Point(Bounds.Width-16,y1)); if(p%Math.Max(1,(int)Math.Ceiling(14/PitchPixels))==0)Text(dc,new NoteInterval(p,0,1,default).Name,new Point(8,Y(p)-7),Brushes.LightSlateGray,11);}
         DrawGrid(dc,PitchContentTop,PitchContentBottom);
-        // Skipped when it is the same instance as Map, so notes are not drawn twice.
+        // Skipped when it equals Map (the same notes), so notes are not drawn twice.
         if(GhostMap is { } ghostMap && !Equals(ghostMap,Map))foreach(var note in ghostMap.Notes.Where(n=>n.EndSeconds>=Viewport.Start&&n.StartSeconds<=Viewport.End)){var gx0=Math.Max(Left,X(note.StartSeconds));var gx1=Math.Min(Bounds.Width-16,X(note.EndSeconds));dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30,180,195,220)),new Pen(new SolidColorBrush(Color.FromArgb(80,180,195,220))),new Rect(gx0,Y(note.Pitch)-4,Math.Max(1,gx1-gx0),8));}
         if(Map is {} n){
         foreach(var d in ShowUncertainty?n.Diagnostics.Where(d=>d.EndSeconds>=Viewport.Start&&d.StartSeconds<=Viewport.End):[]){dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(35,235,120,120)),null,new Rect(Math.Max(Left,X(d.StartSeconds)),PitchContentTop,Math.Max(1,Math.Min(Bounds.Width-16,X(d.EndSeconds))-Math.Max(Left,X(d.StartSeconds))),Math.Max(1,PitchContentBottom-PitchContentTop)));}

@@ -74,7 +74,7 @@ public sealed class NoteMapView : TimelineView {
   // Each lane spans p ± 0.5 in alternating shades; pitch lines mark the lane borders.
   var lane=new Pen(new SolidColorBrush(Rgb(0x2A3A4E)),1); for(var p=(int)Math.Ceiling(Range.Low);p<=Range.High;p++){double y1=PitchY(p+.5),y0=PitchY(p-.5);dc.DrawRectangle(new SolidColorBrush(Rgb(p%2==0?0x131F2E:0x0F1926)),null,new Rect(52,y1,right-52,Math.Max(1,y0-y1)));if(ShowPitchLines)dc.DrawLine(lane,new Point(52,y1),new Point(right,y1));}
   DrawGrid(dc,false);
-  // Skipped when it is the same instance as Map, so notes are not drawn twice.
+  // Skipped when it equals Map (the same notes), so notes are not drawn twice.
   if(GhostMap is {} ghost&&!Equals(ghost,Map))foreach(var n in ghost.Notes){double gx=X(n.StartSeconds);dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30,180,195,220)),new Pen(new SolidColorBrush(Color.FromArgb(80,180,195,220)),1),new Rect(gx,PitchY(n.Pitch)-4,Math.Max(1,X(n.EndSeconds)-gx),8));}
   if(Map is not {} map){dc.Pop();return;}
   if(ShowUncertainRegions)foreach(var d in map.Diagnostics){double dx=X(d.StartSeconds);dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(35,235,120,120)),null,new Rect(dx,top,Math.Max(1,X(d.EndSeconds)-dx),bottom-top));}
