@@ -54,7 +54,7 @@ public partial class MainWindow
             // saved flag, so it is never on with one new bound and one stale one.
             RangeEnabled.IsChecked = false; RangeStart.Text = view.RangeStart.ToString(CultureInfo.InvariantCulture);
             RangeEnd.Text = view.RangeEnd.ToString(CultureInfo.InvariantCulture); RangeEnabled.IsChecked = view.RangeEnabled;
-            MapView.CursorSeconds = WaveView.CursorSeconds = view.CursorSeconds;
+            MapView.CursorSeconds = WaveView.CursorSeconds = AnnotationView.CursorSeconds = view.CursorSeconds;
             FileLabel.Text = Path.GetFileName(path); FileLabel.ToolTip = path + "\nOriginal WAV: " + wav;
             DetailLabel.Text = "Saved analysis. Original audio is unchanged.";
             ResizeMap(); ResizePitch(); RefreshGrid(); GridHint.Text = "Saved grid settings · no quantization"; GridHint.Foreground = Brushes.LightSlateGray;
@@ -148,7 +148,7 @@ public partial class MainWindow
         MapView.SelectedIndexes = Array.Empty<int>(); SelectNote(-1);
         NotesGrid.ItemsSource = active?.Notes.Select((n, i) => new NoteRow(i, n.Name, n.StartSeconds, n.EndSeconds, (ProposalForeground ? "Proposal" : OriginalForeground ? "Original" : document != null && baseline!.IsEdited(map!, document.EffectiveNoteIds, i) ? "Edited" : "Detected") + (MapView.ConfirmedIndexes.Contains(i) ? " · Manually confirmed" : n.Uncertain ? " · Uncertain" : ""))).ToArray();
         LayerHint.Text = ProposalForeground ? "Proposal preview · read-only · MIDI: Current" : reanalysisProposal != null ? "Current preview · read-only · MIDI: Current" : OriginalForeground ? "Original is read-only · Synth: Original · MIDI: Edited" : "Edited is active · Synth and MIDI: Edited";
-        RefreshAnnotations(); ResizePitch(); MapView.InvalidateVisual(); WaveView.InvalidateVisual(); UpdateButtons();
+        RefreshAnnotations(); ResizePitch(); MapView.InvalidateVisual(); Rulers?.InvalidateVisual(); WaveView.InvalidateVisual(); UpdateButtons();
     }
     async void Layer_Changed(object sender, RoutedEventArgs e)
     {

@@ -52,7 +52,7 @@ public sealed class NoteMapView : TimelineView {
  /// the end of the audio); null outside the plot.
  /// </summary>
  public (double Start,double End)? CreationLocation(Point point) { if(Duration<=0||!InPlot(point)) return null; double time=Time(point.X); return (time,Map?.Notes.Where(n=>n.StartSeconds>time).Select(n=>n.StartSeconds).DefaultIfEmpty(Duration).Min()??Duration); }
- private int edgeNote=-1,bendPhase=-1; private bool startEdge,suppressDouble; private double edgePreviewStart,edgePreviewEnd; private ProbableBend? bendOrigin;
+ private int edgeNote=-1,bendPhase=-1; private bool startEdge,suppressDouble; private double edgePreviewStart,edgePreviewEnd; private ProbableBend? bendOrigin; private (int Index,int Pitch,double Time)? press;
  protected override object? SourceKey => (GhostMap,MeasuredPitchCurve,ConfirmedIndexes,SelectedIndexes,ShowPitchLines,ShowUncertainRegions,(DraftBend,BendEditingEnabled,edgeNote,edgePreviewStart,edgePreviewEnd));
  protected override double CursorTop=>Top;
  protected override double CursorBottom=>Math.Max(Top+1,ActualHeight-Bottom);
@@ -100,10 +100,12 @@ public sealed class NoteMapView : TimelineView {
  /// a note press (select, and an edge press starts a resize), and a press on empty space seeks.
  /// The press after a released drag is never taken as a double-click.
  /// </summary>
- protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e) { base.OnMouseLeftButtonDown(e); var p=e.GetPosition(this); if(e.Handled||IsReanalysisDragging||Duration<=0||!InPlot(p)) return; bool twice=e.ClickCount==2&&!suppressDouble; suppressDouble=false; e.Handled=true;
+ protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e) { base.OnMouseLeftButtonDown(e); var p=e.GetPosition(this); if(e.Handled||IsReanalysisDragging||Duration<=0||!InPlot(p)){press=null;return;} bool twice=e.ClickCount==2&&!suppressDouble; suppressDouble=false; e.Handled=true; Focus();
   if(BendHandle(p) is var handle&&handle>=0){bendPhase=handle;bendOrigin=DraftBend;Focus();if(!CaptureMouse())FinishBendDrag(false);return;}
   int index=Hit(p);
-  if(twice){if(index>=0)DeleteRequested?.Invoke(index);else CreateRequested?.Invoke(PitchAt(p.Y),Time(p.X));return;}
+  // A double-click acts on what its first press hit, as that press may have scrolled the map.
+  if(twice){var (hit,pitch,time)=press??(index,PitchAt(p.Y),Time(p.X));if(hit>=0)DeleteRequested?.Invoke(hit);else CreateRequested?.Invoke(pitch,time);return;}
+  press=(index,PitchAt(p.Y),Time(p.X));
   if(index<0){SeekRequested?.Invoke(Time(p.X));return;}
   // The drag state is set before selecting so the window sees IsBoundaryDragging while it reacts.
   if(ResizeNotesEnabled&&Edge(index,p.X) is {} start){edgeNote=index;startEdge=start;edgePreviewStart=Map!.Notes[index].StartSeconds;edgePreviewEnd=Map.Notes[index].EndSeconds;Focus();if(!CaptureMouse())edgeNote=-1;}
