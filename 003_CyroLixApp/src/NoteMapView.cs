@@ -101,14 +101,14 @@ public sealed class NoteMapView : TimelineView {
  /// The press after a released drag is never taken as a double-click.
  /// </summary>
  protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e) { base.OnMouseLeftButtonDown(e); var p=e.GetPosition(this); if(e.Handled||IsReanalysisDragging||Duration<=0||!InPlot(p)){press=null;return;} bool twice=e.ClickCount==2&&!suppressDouble; suppressDouble=false; e.Handled=true; Focus();
-  if(BendHandle(p) is var handle&&handle>=0){bendPhase=handle;bendOrigin=DraftBend;Focus();if(!CaptureMouse())FinishBendDrag(false);return;}
+  if(BendHandle(p) is var handle&&handle>=0){bendPhase=handle;bendOrigin=DraftBend;if(!CaptureMouse())FinishBendDrag(false);return;}
   int index=Hit(p);
   // A double-click acts on what its first press hit, as that press may have scrolled the map.
   if(twice){var (hit,pitch,time)=press??(index,PitchAt(p.Y),Time(p.X));if(hit>=0)DeleteRequested?.Invoke(hit);else CreateRequested?.Invoke(pitch,time);return;}
   press=(index,PitchAt(p.Y),Time(p.X));
   if(index<0){SeekRequested?.Invoke(Time(p.X));return;}
   // The drag state is set before selecting so the window sees IsBoundaryDragging while it reacts.
-  if(ResizeNotesEnabled&&Edge(index,p.X) is {} start){edgeNote=index;startEdge=start;edgePreviewStart=Map!.Notes[index].StartSeconds;edgePreviewEnd=Map.Notes[index].EndSeconds;Focus();if(!CaptureMouse())edgeNote=-1;}
+  if(ResizeNotesEnabled&&Edge(index,p.X) is {} start){edgeNote=index;startEdge=start;edgePreviewStart=Map!.Notes[index].StartSeconds;edgePreviewEnd=Map.Notes[index].EndSeconds;if(!CaptureMouse())edgeNote=-1;}
   NoteSelected?.Invoke(index); }
  /// <summary>
  /// An edge keeps at least 1 µs of length. Bend handles are clamped between their neighbours and
