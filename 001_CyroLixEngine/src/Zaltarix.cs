@@ -103,8 +103,9 @@ public static class AnnotationEditor
         Validate(items, duration);
         if (index < 0 || index >= items.Length || !double.IsFinite(time)) throw new InvalidDataException("Invalid annotation resize.");
         TimeAnnotation[] output = items.ToArray(); TimeAnnotation item = items[index]; double minimum = 1e-6;
-        // An annotation already at the minimum length is returned unchanged.
-        if (item.EndSeconds - item.StartSeconds <= minimum) return output;
+        // An annotation already at the minimum length is returned unchanged when the drag would
+        // shorten it; dragging an edge outward still lengthens it.
+        if (item.EndSeconds - item.StartSeconds <= minimum && (startEdge ? time >= item.StartSeconds : time <= item.EndSeconds)) return output;
         if (startEdge)
         {
             // Exact equality marks a shared boundary. Dragging it also moves the previous

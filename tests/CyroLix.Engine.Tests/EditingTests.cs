@@ -108,6 +108,10 @@ public sealed class EditingTests
         var right = AnnotationEditor.Move(left, 0, 10, 10);
         Assert.Equal(4.8, right[0].EndSeconds);
         Assert.Equal(10, AnnotationEditor.Resize(items, 1, false, 20, 10)[1].EndSeconds);
+        // Shrunk to the minimum length, it can still be dragged longer again.
+        var pair = AnnotationEditor.Create(AnnotationEditor.Create([], .5, 10), 1.5, 10);
+        Assert.Equal(3, AnnotationEditor.Resize(AnnotationEditor.Resize(pair, 1, false, 0, 10), 1, false, 3, 10)[1].EndSeconds);
+        Assert.Equal(1, AnnotationEditor.Resize(AnnotationEditor.Resize(pair, 0, true, 2, 10), 0, true, 1, 10)[0].StartSeconds);
     }
 
     [Fact]
