@@ -420,7 +420,8 @@ public partial class MainWindow : Window
         if (!uiReady || resettingGrid) return;
         MapView.ShowPitchLines = PitchLinesVisible.IsChecked == true;
         MapView.InvalidateVisual();
-        ApplyGridEdit(sender, e);
+        // A hidden grid stays hidden: pitch lines are not a grid setting.
+        if (GridVisible.IsChecked == true) ApplyGridEdit(sender, e);
     }
 
     private void UncertainRegions_Changed(object sender, RoutedEventArgs e)
