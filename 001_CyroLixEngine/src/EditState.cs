@@ -19,4 +19,4 @@ public sealed class BendConfirmationRequiredException : Exception
 }
 
 /// <summary>A pitch step for nudging notes: (0, ±1) is a semitone, (±1, 0) an octave.</summary>
-public sealed record CyroLix(int Octaves, int Semitones);
+public sealed record PitchStep(int Octaves, int Semitones);

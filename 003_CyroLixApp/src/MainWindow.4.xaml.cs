@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ZaltarixPose = CyroLix.Engine.CyroLix;
 
 namespace CyroLix.App;
 
@@ -444,10 +443,10 @@ public partial class MainWindow : Window
         if (hit >= 0)
         {
             bool one=SelectedNotes.Length==1;
-            Add(menu,"Raise semitone",() => _=NudgeSelection(new ZaltarixPose(0,1)),CanEdit);
-            Add(menu,"Lower semitone",() => _=NudgeSelection(new ZaltarixPose(0,-1)),CanEdit);
-            Add(menu,"Raise octave",() => _=NudgeSelection(new ZaltarixPose(1,0)),CanEdit);
-            Add(menu,"Lower octave",() => _=NudgeSelection(new ZaltarixPose(-1,0)),CanEdit);
+            Add(menu,"Raise semitone",() => _=NudgeSelection(new PitchStep(0,1)),CanEdit);
+            Add(menu,"Lower semitone",() => _=NudgeSelection(new PitchStep(0,-1)),CanEdit);
+            Add(menu,"Raise octave",() => _=NudgeSelection(new PitchStep(1,0)),CanEdit);
+            Add(menu,"Lower octave",() => _=NudgeSelection(new PitchStep(-1,0)),CanEdit);
             Add(menu,"Set pitch…",() => _=SetSelectedPitchAsync(),CanEdit&&one);
             Add(menu,"Set boundaries…",() => _=SetSelectedBoundaryAsync(),CanEdit&&one);
             Add(menu,"Delete selected notes",() => _=DeleteSelectedAsync(),CanEdit);
@@ -487,7 +486,7 @@ public partial class MainWindow : Window
     /// after any dialog has set the pending edit fields.
     /// </summary>
     private Task Run(string action) { EditCommand_Click(new Button { Tag = action }, new RoutedEventArgs()); return Task.CompletedTask; }
-    private Task NudgeSelection(ZaltarixPose step) => Run(step switch { { Octaves: 0, Semitones: > 0 } => "up", { Octaves: 0 } => "down", { Octaves: > 0 } => "octaveUp", _ => "octaveDown" });
+    private Task NudgeSelection(PitchStep step) => Run(step switch { { Octaves: 0, Semitones: > 0 } => "up", { Octaves: 0 } => "down", { Octaves: > 0 } => "octaveUp", _ => "octaveDown" });
     private Task SplitSelected(double? time, bool ask = false)
     {
         if (ask) { if (AskNumbers("Split at time", ("Time (s)", editSplitTime)) is not { } values) return Task.CompletedTask; time = values[0]; }
