@@ -78,8 +78,7 @@ public static class FretboardEditor
         var assignment = new StringAssignment(id, stringIndex, true);
         // An identical manual assignment returns the unchanged state, so no edit is logged.
         if (board.Assignments.Single(a => a.NoteId == id) == assignment) return state;
-        EditState next = state with { Fretboard = board with { Assignments = [.. board.Assignments.Select(a => a.NoteId == id ? assignment : a)] }, Edits = [.. state.Edits, new ManualEdit("AssignString", DateTimeOffset.UtcNow, [id], [id])] };
-        return next;
+        return state with { Fretboard = board with { Assignments = [.. board.Assignments.Select(a => a.NoteId == id ? assignment : a)] }, Edits = [.. state.Edits, new ManualEdit("AssignString", DateTimeOffset.UtcNow, [id], [id])] };
     }
 
     public static EditState MoveStrings(EditState state, IEnumerable<int> indexes, int anchor, int target)

@@ -82,9 +82,8 @@ public static class NoteEditor
     {
         var existing=map.Bends.FirstOrDefault(b=>b.NoteIndex==index && b.ExcursionSemitones==excursion &&
             (!b.IsManual||b.PreservedDetectedExcursion==excursion));
-        var manual=new ProbableBend(index,(holdStart+holdEnd)/2,excursion,rise,holdStart,holdEnd,end){IsManual=true,
+        return new ProbableBend(index,(holdStart+holdEnd)/2,excursion,rise,holdStart,holdEnd,end){IsManual=true,
             PreservedDetectedExcursion=excursion>2&&existing is not null?excursion:null};
-        return manual;
     }
 
     public static EditState RemoveBend(EditState state,int index,bool removeDetected=false)
