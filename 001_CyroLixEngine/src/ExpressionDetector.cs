@@ -131,7 +131,7 @@ public sealed class ExpressionDetector
         pitch = 0;
         // MIDI-style semitones: 440 Hz gives 69 and 880 Hz gives 81.
         var curve = f.PitchFrames.Where(p => p.TimeSeconds >= start && p.TimeSeconds < end && p.Voiced && p.FrequencyHz is not null)
-            .Select(p => (p.TimeSeconds, (double)69 + 12 * Math.Log2(p.FrequencyHz!.Value / 440)))
+            .Select(p => (p.TimeSeconds, 69d + 12 * Math.Log2(p.FrequencyHz!.Value / 440)))
             .ToArray();
         if (curve.Length < 20) return false;
         var values = curve.Select(p => p.Item2).Order().ToArray();
@@ -164,21 +164,21 @@ public sealed class ExpressionDetector
     private static (int BasePitch, double PeakExtent, double RiseStart, double RiseEnd, double HoldEnd, double ReturnTime)? Detect(
         AudioFeatures f, double start, double end)
     {
-        const double peak = 3.5, sustain = 0.08, returnThreshold = 0.35, minimumFrames = 20;
+        const double maximumExcursion = 3.5, sustain = 0.08, returnThreshold = 0.35, minimumFrames = 20;
         var curve = f.PitchFrames
             .Where(p => p.TimeSeconds >= start && p.TimeSeconds < end && p.Voiced && p.FrequencyHz is not null)
-            .Select(p => (p.TimeSeconds, (double)69 + 12 * Math.Log2(p.FrequencyHz!.Value / 440)))
+            .Select(p => (p.TimeSeconds, 69d + 12 * Math.Log2(p.FrequencyHz!.Value / 440)))
             .ToArray();
         if (curve.Length < minimumFrames || end-start < 0.4) return null;
 
         // Base is the rounded median of the first 80 ms.
         var initial = curve.Where(p => p.Item1 <= curve[0].Item1 + 0.080).Select(p => p.Item2).Order().ToArray();
         var basePitch = (int)Math.Round(initial[initial.Length / 2]);
-        var peakA = curve.Select(p => p.Item2).Order().ToArray();
+        var sortedPitches = curve.Select(p => p.Item2).Order().ToArray();
         // The 95th percentile ignores outliers. With 40 frames it is sorted index 37.
-        var peakPitch = peakA[(int)((peakA.Length - 1) * 0.95)];
+        var peakPitch = sortedPitches[(int)((sortedPitches.Length - 1) * 0.95)];
         var level = peakPitch - basePitch;
-        if (level < 0.8 || level > peak || curve.Any(p => p.Item2 < basePitch - 0.6)) return null;
+        if (level < 0.8 || level > maximumExcursion || curve.Any(p => p.Item2 < basePitch - 0.6)) return null;
         var peakIndex = Array.FindIndex(curve, p => p.Item2 >= peakPitch - 0.25);
         if (peakIndex < 0) return null;
 
@@ -197,13 +197,13 @@ public sealed class ExpressionDetector
         if (transitionPoints.Zip(transitionPoints.Skip(1)).Any(pair =>
                 Math.Abs(pair.Second.Item2 - pair.First.Item2) > 0.55))
             return null;
-        var workingPitch = 0.0;
+        var offGridSeconds = 0.0;
         // Counts up to 20 ms per step spent at least 0.15 semitone off the grid. At least 100 ms
         // is required, so stepped notes are not read as a glide.
         for (var i = 1; i < transitionPoints.Length; i++)
             if (Math.Abs(transitionPoints[i].Item2 - Math.Round(transitionPoints[i].Item2)) >= 0.15)
-                workingPitch += Math.Min(0.02, transitionPoints[i].Item1 - transitionPoints[i - 1].Item1);
-        if (workingPitch < 0.10) return null;
+                offGridSeconds += Math.Min(0.02, transitionPoints[i].Item1 - transitionPoints[i - 1].Item1);
+        if (offGridSeconds < 0.10) return null;
         // Stricter than elsewhere: only a dip below 20% breaks a bend.
         foreach (var attack in f.AttackSeconds.Where(a => a > curve[rise].Item1 + 0.040 && a < curve[returned].Item1-0.040))
         {

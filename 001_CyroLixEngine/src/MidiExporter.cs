@@ -27,15 +27,15 @@ public static class MidiExporter
             events.Add((0, 1, [0xb0, (byte)cc, (byte)value]));
 
         long lastNoteEnd = 0;
-        int bendChannel = 3, noteChannel = 4, updateChannel = 5;
+        int bendOrder = 3, noteOrder = 4, updateOrder = 5;
         foreach (var note in sequence.Notes)
         {
             // Notes are kept to one voice: each starts no earlier than the previous end and lasts
             // at least one tick.
             long start = Math.Max(lastNoteEnd, Tick(note.StartSeconds));
             long end = Math.Max(start + 1, Tick(note.EndSeconds));
-            events.Add((start, bendChannel, Bend(note.BendAt(note.StartSeconds))));
-            events.Add((start, noteChannel, [0x90, (byte)note.Pitch, Velocity]));
+            events.Add((start, bendOrder, Bend(note.BendAt(note.StartSeconds))));
+            events.Add((start, noteOrder, [0x90, (byte)note.Pitch, Velocity]));
             SortedSet<double> times = new(note.Bend.Select(p => p.TimeSeconds));
             // Bent notes are also sampled every 10 ms; only updates strictly inside the note are
             // kept.
@@ -44,12 +44,12 @@ public static class MidiExporter
             foreach (double t in times)
             {
                 long bendTick = Tick(t);
-                if (bendTick > start && bendTick < end) events.Add((bendTick, updateChannel, Bend(note.BendAt(t))));
+                if (bendTick > start && bendTick < end) events.Add((bendTick, updateOrder, Bend(note.BendAt(t))));
             }
             events.Add((end, 2, [0x80, (byte)note.Pitch, 0]));
             // The stable sort puts this reset before the next note's start bend when both land on
             // the same tick.
-            events.Add((end, bendChannel, Bend(0)));
+            events.Add((end, bendOrder, Bend(0)));
             lastNoteEnd = end;
         }
         events.Add((Math.Max(lastNoteEnd, Tick(sequence.DurationSeconds)), 9, [0xff, 0x2f, 0x00]));
@@ -64,10 +64,10 @@ public static class MidiExporter
         }
 
         using var output = new MemoryStream();
-        output.Write(System.Text.Encoding.ASCII.GetBytes("MThd")); Be(output, 6, 4);
+        output.Write(System.Text.Encoding.ASCII.GetBytes("MThd")); WriteBigEndian(output, 6, 4);
         // Format 0, one track, 960 ticks per quarter.
-        Be(output, 0, 2); Be(output, 1, 2); Be(output, TicksPerQuarter, 2);
-        output.Write(System.Text.Encoding.ASCII.GetBytes("MTrk")); Be(output, data.Length, 4);
+        WriteBigEndian(output, 0, 2); WriteBigEndian(output, 1, 2); WriteBigEndian(output, TicksPerQuarter, 2);
+        output.Write(System.Text.Encoding.ASCII.GetBytes("MTrk")); WriteBigEndian(output, data.Length, 4);
         data.Position = 0; data.CopyTo(output);
         return output.ToArray();
     }
@@ -79,7 +79,7 @@ public static class MidiExporter
         return [0xe0, (byte)(value & 127), (byte)(value >> 7)];
     }
 
-    private static void Be(Stream s, long value, int bytes)
+    private static void WriteBigEndian(Stream s, long value, int bytes)
     { for (int i = bytes - 1; i >= 0; i--) s.WriteByte((byte)(value >> i * 8)); }
 
     private static void Vlq(Stream s, long value)

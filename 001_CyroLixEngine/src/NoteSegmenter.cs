@@ -89,10 +89,10 @@ public sealed class NoteSegmenter
                 // A split needs an unvoiced run of at least 80 ms with at least 140 ms of audio on
                 // each side, measured from the last split point. Example: in a region from 0 to
                 // 0.5 s, a gap from 0.2 to 0.3 s splits, and a gap from 0.1 to 0.2 s does not.
-                var spansMultipleCounts = gapFinish - gapBegin >= 0.08;
+                var longGap = gapFinish - gapBegin >= 0.08;
                 var hasSubstantialAudio = gapBegin - gapStart >= 0.14 &&
                     end - gapFinish >= 0.14;
-                if (spansMultipleCounts && hasSubstantialAudio)
+                if (longGap && hasSubstantialAudio)
                 {
                     // Pieces are segmented without further gap splitting. A piece shorter than
                     // MinimumEventSeconds is dropped with no diagnostic.
@@ -117,8 +117,8 @@ public sealed class NoteSegmenter
         foreach (var attack in f.AttackSeconds.Where(a => a > start + 0.035 && a < start + 0.11))
         {
             var beforeAttack = f.EnergyFrames.Where(e => e.TimeSeconds >= start && e.TimeSeconds < start + 0.025).Select(e => e.Rms).ToArray();
-            var afterDip = f.EnergyFrames.Where(e => e.TimeSeconds >= attack && e.TimeSeconds < attack + 0.035).Select(e => e.Rms).ToArray();
-            if (beforeAttack.Length > 0 && afterDip.Length > 0 && afterDip.Average() > beforeAttack.Average() * 2.5)
+            var afterAttack = f.EnergyFrames.Where(e => e.TimeSeconds >= attack && e.TimeSeconds < attack + 0.035).Select(e => e.Rms).ToArray();
+            if (beforeAttack.Length > 0 && afterAttack.Length > 0 && afterAttack.Average() > beforeAttack.Average() * 2.5)
                 start = Math.Max(start, attack - 0.005);
         }
 
@@ -220,13 +220,13 @@ public sealed class NoteSegmenter
             // Math.Max gives an empty region zero coverage instead of dividing by zero.
             var voiced = local.Count(p => p.Voiced && p.FrequencyHz is not null) / (double)Math.Max(1, local.Length);
             var pitchPresence = local.Where(p => p.Voiced && p.FrequencyHz is not null).ToArray();
-            var mostNeutral = pitchPresence.Where(p => Math.Abs(69d + 12d * Math.Log2(p.FrequencyHz!.Value / 440d) - boundaries[i].Note) <= 0.35).ToArray();
+            var onPitch = pitchPresence.Where(p => Math.Abs(69d + 12d * Math.Log2(p.FrequencyHz!.Value / 440d) - boundaries[i].Note) <= 0.35).ToArray();
             var localRms = f.EnergyFrames.Where(e => e.TimeSeconds >= regionStart && e.TimeSeconds < regionEnd).Select(e => e.Rms).DefaultIfEmpty(0).Max();
-            var silenceRms = f.EnergyFrames.Max(e => e.Rms);
+            var loudestRms = f.EnergyFrames.Max(e => e.Rms);
             // In fast phrases the reference level is the loudest frame within 250 ms on either
             // side; elsewhere it is the loudest frame in the file.
-            var regionalNoise = InPhraseRegion(regionStart) ? f.EnergyFrames.Where(e =>
-                e.TimeSeconds >= regionStart - 0.25 && e.TimeSeconds <= regionEnd + 0.25).Select(e => e.Rms).DefaultIfEmpty(silenceRms).Max() : silenceRms;
+            var referenceRms = InPhraseRegion(regionStart) ? f.EnergyFrames.Where(e =>
+                e.TimeSeconds >= regionStart - 0.25 && e.TimeSeconds <= regionEnd + 0.25).Select(e => e.Rms).DefaultIfEmpty(loudestRms).Max() : loudestRms;
             // A short note inside a local transition region is kept despite weak energy only if
             // all of these hold. It lasts 55 to 160 ms and is at least 45% voiced. It has six or
             // more frames within 0.35 semitone of the note, making up 70% of its voiced frames,
@@ -234,17 +234,17 @@ public sealed class NoteSegmenter
             // its peak reaches 8% of the reference level.
             var phraseEligible = f.LocalTransitionRegions.Any(r => r.StartSeconds <= regionStart + 0.025 && r.EndSeconds >= regionEnd - 0.025) &&
                 regionEnd - regionStart >= 0.055 && regionEnd - regionStart <= 0.16 && voiced >= 0.45 &&
-                mostNeutral.Length >= 6 && mostNeutral.Length >= pitchPresence.Length * 0.7 &&
-                mostNeutral[^1].TimeSeconds - mostNeutral[0].TimeSeconds >= 0.045 &&
-                mostNeutral.Zip(mostNeutral.Skip(1)).All(pair => pair.Second.TimeSeconds - pair.First.TimeSeconds <= 0.025) &&
+                onPitch.Length >= 6 && onPitch.Length >= pitchPresence.Length * 0.7 &&
+                onPitch[^1].TimeSeconds - onPitch[0].TimeSeconds >= 0.045 &&
+                onPitch.Zip(onPitch.Skip(1)).All(pair => pair.Second.TimeSeconds - pair.First.TimeSeconds <= 0.025) &&
                 f.AttackSeconds.Any(t => Math.Abs(t - regionStart) <= 0.045 || Math.Abs(t - regionEnd) <= 0.045) &&
-                localRms >= regionalNoise * 0.08;
+                localRms >= referenceRms * 0.08;
             // A dropped region leaves a hole, and neighbouring notes are not stretched to cover
             // it.
-            if (!phraseEligible && ((regionEnd - regionStart < 0.14 && localRms < regionalNoise * 0.35) || voiced < options.VoicedCoverage))
+            if (!phraseEligible && ((regionEnd - regionStart < 0.14 && localRms < referenceRms * 0.35) || voiced < options.VoicedCoverage))
                 { diagnostics.Add(new DiagnosticInterval(regionStart, regionEnd, "Short or sparsely voiced pitch event")); continue; }
             // Low coverage keeps the note but flags it and also records a diagnostic.
-            var lowCoverage = voiced < 0.85 || (phraseEligible && localRms < regionalNoise * 0.35);
+            var lowCoverage = voiced < 0.85 || (phraseEligible && localRms < referenceRms * 0.35);
             notes.Add(new NoteInterval(boundaries[i].Note, regionStart, regionEnd, lowCoverage));
             if (lowCoverage) diagnostics.Add(new DiagnosticInterval(regionStart, regionEnd, "Low voiced coverage"));
         }

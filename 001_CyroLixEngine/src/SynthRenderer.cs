@@ -38,8 +38,8 @@ public static class SynthRenderer
                 double release = Math.Min(1, (note.EndSeconds - time) / 0.008);
                 double envelope = attack * release;
                 // Second harmonic only while it stays under 21600 Hz.
-                double nyquistGuard = freq * 2 < SampleRate * .45 ? .25 * Math.Sin(phase * 2) : 0;
-                if (freq < SampleRate * .45) value = .22 * envelope * (Math.Sin(phase) + nyquistGuard);
+                double secondHarmonic = freq * 2 < SampleRate * .45 ? .25 * Math.Sin(phase * 2) : 0;
+                if (freq < SampleRate * .45) value = .22 * envelope * (Math.Sin(phase) + secondHarmonic);
             }
             // Peak is .22 * 1.25 = .275, well inside the short range.
             writer.Write((short)Math.Round(value * short.MaxValue));

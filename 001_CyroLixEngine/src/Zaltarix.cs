@@ -214,18 +214,18 @@ public static class ConservativePitchGaps
             double[] sourcePitches = gap.Where(j => features.PitchFrames[j].Voiced && features.PitchFrames[j].FrequencyHz is not null).Select(j => Pitch(features.PitchFrames[j].FrequencyHz!.Value)).ToArray();
             double sourceSupport = gap.Length == 0 ? 0 : (double)sourcePitches.Length / gap.Length;
             double? spread = sourcePitches.Length == 0 ? null : sourcePitches.Max() - sourcePitches.Min();
-            double sourceMedian = Median(gap.Select(j => Pitch(evidence.Alternative[j].FrequencyHz!.Value)));
-            double? sForce = sourcePitches.Length == 0 ? null : Math.Abs(Median(sourcePitches) - sourceMedian);
-            bool octaveStructure = gap.Any(j => features.AttackSeconds.Any(t => Math.Abs(t - features.PitchFrames[j].TimeSeconds) <= .1));
+            double alternativeMedian = Median(gap.Select(j => Pitch(evidence.Alternative[j].FrequencyHz!.Value)));
+            double? baseOffset = sourcePitches.Length == 0 ? null : Math.Abs(Median(sourcePitches) - alternativeMedian);
+            bool nearAttack = gap.Any(j => features.AttackSeconds.Any(t => Math.Abs(t - features.PitchFrames[j].TimeSeconds) <= .1));
             // When base and alternative sit within .75 of 12 or 24 semitones apart, one tracker
             // likely has an octave error, so the run is left alone.
-            if (sForce is { } curveForce && (Math.Abs(curveForce - 12) < .75 || Math.Abs(curveForce - 24) < .75)) continue;
+            if (baseOffset is { } offset && (Math.Abs(offset - 12) < .75 || Math.Abs(offset - 24) < .75)) continue;
             // If the base curve already voices 90% of the run, spans at most .3 semitone and sits
             // over .75 away, it is treated as a steady, differing note and kept.
-            if (sourceSupport >= .9 && spread is <= .3 && sForce is > .75) continue;
+            if (sourceSupport >= .9 && spread is <= .3 && baseOffset is > .75) continue;
             // Movement of .4 to 3 semitones over 15 or more frames with no nearby attack looks
             // like a glide in the base curve, and filling would flatten it.
-            if (spread is > .4 && spread is < 3 && afterLast - first >= 15 && !octaveStructure) continue;
+            if (spread is > .4 && spread is < 3 && afterLast - first >= 15 && !nearAttack) continue;
             int[] unvoiced = gap.Where(j => !features.PitchFrames[j].Voiced).ToArray();
             if (unvoiced.Length < 3) continue;
             // Skip the run when median periodicity is below .55. Also skip it when under 60% of
@@ -237,10 +237,10 @@ public static class ConservativePitchGaps
             // frames 10, 11, 12 and 15 accept 10 to 12 but not 15.
             for (int j = 0; j < unvoiced.Length;)
             {
-                int spreadStart = j++;
+                int runStart = j++;
                 while (j < unvoiced.Length && unvoiced[j] == unvoiced[j - 1] + 1) j++;
-                if (j - spreadStart < 3) continue;
-                for (int k = spreadStart; k < j; k++) accept[unvoiced[k]] = true;
+                if (j - runStart < 3) continue;
+                for (int k = runStart; k < j; k++) accept[unvoiced[k]] = true;
             }
         }
         // With nothing accepted, the input instance is returned unchanged.
