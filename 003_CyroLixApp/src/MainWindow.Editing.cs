@@ -163,13 +163,13 @@ public partial class MainWindow
         }
         double position = MapView.CursorSeconds;
         double horizontal = MapScroll.HorizontalOffset;
-        bool wasPlaying = playing; bool wasSegment = PlaybackMode.SelectedIndex == 1; double? target = segmentEnd;
-        // Segment playback is torn down before the layer switch and rebuilt afterwards at the same
+        bool wasPlaying = playing; bool synthMode = PlaybackMode.SelectedIndex == 1; double? target = segmentEnd;
+        // Synth playback is torn down before the layer switch and rebuilt afterwards at the same
         // cursor, play state and segment end.
-        if (wasSegment) { Pause(); media.Close(); mediaReady = false; DeleteSynth(); }
+        if (synthMode) { Pause(); media.Close(); mediaReady = false; DeleteSynth(); }
         RefreshEditingView();
         MapScroll.ScrollToHorizontalOffset(horizontal);
-        if (wasSegment) await PreparePlaybackAsync(position, wasPlaying, target);
+        if (synthMode) await PreparePlaybackAsync(position, wasPlaying, target);
     }
     void UpdateEditButtons()
     {
@@ -225,8 +225,8 @@ public partial class MainWindow
             // omitted.
             MarkDocumentDirty(); UpdateButtons(); ShowStatus(message, false); return;
         }
-        double position = MapView.CursorSeconds; bool wasPlaying = playing; bool wasSegment = PlaybackMode.SelectedIndex == 1; double? target = segmentEnd;
-        if (wasSegment) { Pause(); media.Close(); mediaReady = false; DeleteSynth(); }
+        double position = MapView.CursorSeconds; bool wasPlaying = playing; bool synthMode = PlaybackMode.SelectedIndex == 1; double? target = segmentEnd;
+        if (synthMode) { Pause(); media.Close(); mediaReady = false; DeleteSynth(); }
         map = result.Map;
         document = document! with { EffectiveMap = result.Map, EffectiveNoteIds = result.NoteIds, ManualEdits = result.Edits, Confirmations = result.Confirmations, Annotations = result.Annotations, Revisions = result.Revisions ?? document.Revisions, Fretboard = FretboardEditor.Reconcile(document.Fretboard, result.Map, result.NoteIds) };
         RefreshEditingView();
@@ -235,7 +235,7 @@ public partial class MainWindow
         // map.
         if (NotesGrid.ItemsSource is NoteRow[] rows)
             foreach (NoteRow row in rows.Where(row => selectedIds.AsSpan().Contains(result.NoteIds[row.Index]))) NotesGrid.SelectedItems.Add(row);
-        if (wasSegment) await PreparePlaybackAsync(position, wasPlaying, target);
+        if (synthMode) await PreparePlaybackAsync(position, wasPlaying, target);
         ShowStatus(message + " Original and WAV unchanged. MIDI exports Edited.", false);
     }
     async void EditCommand_Click(object sender, RoutedEventArgs e)

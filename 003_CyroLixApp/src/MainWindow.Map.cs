@@ -192,9 +192,9 @@ public partial class MainWindow : Window
     {
         // True while a document operation, analysis, open or synth is running. Open and Analyze
         // are disabled while it is true.
-        bool documentIdle = documentBusy || analysisCancellation != null || openCancellation != null || synthBusy;
-        OpenButton.IsEnabled = !documentIdle;
-        AnalyzeButton.IsEnabled = audioPath != null && !documentIdle;
+        bool busy = documentBusy || analysisCancellation != null || openCancellation != null || synthBusy;
+        OpenButton.IsEnabled = !busy;
+        AnalyzeButton.IsEnabled = audioPath != null && !busy;
         CancelButton.IsEnabled = analysisCancellation != null || openCancellation != null || synthBusy;
         PlayButton.IsEnabled = StopButton.IsEnabled = mediaReady && !synthBusy;
         PlayNoteButton.IsEnabled = mediaReady && !synthBusy && NotesGrid.SelectedItem is NoteRow;
