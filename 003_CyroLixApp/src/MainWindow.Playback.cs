@@ -96,9 +96,7 @@ public partial class MainWindow : Window
         }
         // If no media is open, the map cursor supplies the start position.
         var position = mediaReady ? media.Position.TotalSeconds : MapView.CursorSeconds;
-        var wasPlaying = playing;
-        var wasSegment = segmentEnd;
-        await PreparePlaybackAsync(position, wasPlaying, wasSegment);
+        await PreparePlaybackAsync(position, playing, segmentEnd);
     }
 
     /// <summary>
