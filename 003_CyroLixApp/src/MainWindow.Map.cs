@@ -456,7 +456,7 @@ public partial class MainWindow : Window
             Add(menu,"Join selected notes…",() => _=JoinSelectedAsync(),CanEdit&&SelectedNotes.Length>1);
             Add(menu,"Confirm notes",() => ConfirmNotes_Click(new Button{Tag="confirm"},new RoutedEventArgs()),CanEdit);
             Add(menu,"Remove confirmation",() => ConfirmNotes_Click(new Button{Tag="unconfirm"},new RoutedEventArgs()),CanEdit);
-            Add(menu,"Edit bend",() => _=NoteBenderBridge(),CanEdit&&one);
+            Add(menu,"Edit bend",() => _=EditSelectedBendAsync(),CanEdit&&one);
         }
         else
         {
@@ -470,8 +470,8 @@ public partial class MainWindow : Window
         // b being false, which disables Restore.
         double b=hit>=0&&SelectedNotes.Length>0?SelectedNotes.Max(i=>visible.Notes[i].EndSeconds):Math.Min(map.DurationSeconds,time+1e-6);
         Add(menu,"Restore detected result…",() => _=RestoreRangeAsync(a,b),CanEdit&&a<b);
-        Add(menu,"Reanalyze selection",() => RerunAnalysis_Click(null!,null!),DocumentCommandIdle&&document!=null&&reanalysisProposal==null);
-        Add(menu,"Set reanalysis range…",() => ReanalysisStart_Click(null!,null!),DocumentCommandIdle&&reanalysisProposal==null);
+        Add(menu,"Reanalyze selection",() => ReanalyzeSelection_Click(null!,null!),DocumentCommandIdle&&document!=null&&reanalysisProposal==null);
+        Add(menu,"Set reanalysis range…",() => ReanalysisRange_Click(null!,null!),DocumentCommandIdle&&reanalysisProposal==null);
         menu.Items.Add(new Separator());
         Add(menu,"Undo",() => Undo_Click(null!,null!),CanUndo);
         Add(menu,"Redo",() => Redo_Click(null!,null!),CanRedo);
@@ -518,7 +518,7 @@ public partial class MainWindow : Window
     }
     private Task RestoreRangeAsync(double start, double end) { RestoreDetection(start, end); return Task.CompletedTask; }
     /// <summary>Opens Edit notes with bend handles for the one selected note, creating its bend when it has none.</summary>
-    private Task NoteBenderBridge()
+    private Task EditSelectedBendAsync()
     {
         if (ToolsPane.Visibility != Visibility.Visible) Tools_Click(this, new RoutedEventArgs());
         ReanalysisPanel.IsExpanded = false; EditPanel.IsExpanded = true; EditPanel.BringIntoView();

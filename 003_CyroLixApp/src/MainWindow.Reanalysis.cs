@@ -108,12 +108,12 @@ public partial class MainWindow : Window
     }
     private void CloseReanalysisMode_Click(object sender, RoutedEventArgs e) { ReanalysisPanel.IsExpanded = false; UpdateExpressionControls(); }
     /// <summary>Takes the range from the selected notes (or keeps the current one) and opens the panel.</summary>
-    private void RerunAnalysis_Click(object sender, RoutedEventArgs e)
+    private void ReanalyzeSelection_Click(object sender, RoutedEventArgs e)
     {
         if (ActiveMap is { } shown && SelectedNotes is { Length: > 0 } selection) { reanalysisStart = selection.Min(i => shown.Notes[i].StartSeconds); reanalysisEnd = selection.Max(i => shown.Notes[i].EndSeconds); }
         ShowReanalysisPanel();
     }
-    private void ReanalysisStart_Click(object sender, RoutedEventArgs e)
+    private void ReanalysisRange_Click(object sender, RoutedEventArgs e)
     {
         if (AskNumbers("Reanalysis range", ("Start (s)", reanalysisStart), ("End (s)", reanalysisEnd)) is not { } values) return;
         reanalysisStart = values[0]; reanalysisEnd = values[1];
