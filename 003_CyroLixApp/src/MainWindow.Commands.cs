@@ -63,11 +63,11 @@ public partial class MainWindow : Window
     /// Throws unless exactly one note is selected, then returns that note's index. Arms that use
     /// one note call this before reading map.Notes.
     /// </summary>
-    static int RequireSingleSelection(ref EditCommand a)
+    static int RequireSingleSelection(ref EditCommand command)
     {
-        if (a.selection.Length != 1)
+        if (command.selection.Length != 1)
             throw new InvalidDataException("Select exactly one note in Edited.");
-        return a.selection[0];
+        return command.selection[0];
     }
     /// <summary>
     /// Maps a command name to one NoteEditor call on CurrentEdit and returns the resulting state.
@@ -76,19 +76,19 @@ public partial class MainWindow : Window
     /// 60 with 67 typed transposes by +7. "splitMiddle" splits at the start/end midpoint, so
     /// 1.0–2.0 s splits at 1.5 s. Unknown names throw.
     /// </summary>
-    EditState ApplyEditCommand(bool removeBends, ref EditCommand a) => a.action switch
+    EditState ApplyEditCommand(bool removeBends, ref EditCommand command) => command.action switch
     {
-        "up" => NoteEditor.Transpose(CurrentEdit, a.selection, 1),
-        "down" => NoteEditor.Transpose(CurrentEdit, a.selection, -1),
-        "octaveUp" => NoteEditor.Transpose(CurrentEdit, a.selection, 12),
-        "octaveDown" => NoteEditor.Transpose(CurrentEdit, a.selection, -12),
-        "pitch" => NoteEditor.Transpose(CurrentEdit, a.selection, RequireEditPitch() - map.Notes[RequireSingleSelection(ref a)].Pitch),
-        "bounds" => NoteEditor.Bounds(CurrentEdit, RequireSingleSelection(ref a), editStart, editEnd, removeBends),
+        "up" => NoteEditor.Transpose(CurrentEdit, command.selection, 1),
+        "down" => NoteEditor.Transpose(CurrentEdit, command.selection, -1),
+        "octaveUp" => NoteEditor.Transpose(CurrentEdit, command.selection, 12),
+        "octaveDown" => NoteEditor.Transpose(CurrentEdit, command.selection, -12),
+        "pitch" => NoteEditor.Transpose(CurrentEdit, command.selection, RequireEditPitch() - map.Notes[RequireSingleSelection(ref command)].Pitch),
+        "bounds" => NoteEditor.Bounds(CurrentEdit, RequireSingleSelection(ref command), editStart, editEnd, removeBends),
         "create" => NoteEditor.CreateInGap(CurrentEdit, RequireEditPitch(), editStart, editEnd - editStart),
-        "delete" => NoteEditor.Delete(CurrentEdit, a.selection),
-        "split" => NoteEditor.Split(CurrentEdit, RequireSingleSelection(ref a), editSplitTime, removeBends),
-        "splitMiddle" => NoteEditor.Split(CurrentEdit, RequireSingleSelection(ref a), (map.Notes[RequireSingleSelection(ref a)].StartSeconds + map.Notes[RequireSingleSelection(ref a)].EndSeconds) / 2d, removeBends),
-        "merge" => NoteEditor.Merge(CurrentEdit, a.selection, RequireEditPitch(), removeBends),
+        "delete" => NoteEditor.Delete(CurrentEdit, command.selection),
+        "split" => NoteEditor.Split(CurrentEdit, RequireSingleSelection(ref command), editSplitTime, removeBends),
+        "splitMiddle" => NoteEditor.Split(CurrentEdit, RequireSingleSelection(ref command), (map.Notes[RequireSingleSelection(ref command)].StartSeconds + map.Notes[RequireSingleSelection(ref command)].EndSeconds) / 2d, removeBends),
+        "merge" => NoteEditor.Merge(CurrentEdit, command.selection, RequireEditPitch(), removeBends),
         _ => throw new InvalidDataException("Unknown edit command.")
     };
     // Accepts either the invariant culture or the user's current culture.
