@@ -37,8 +37,8 @@ public partial class MainWindow : Window
         // Updated before the single-row check so a multi-selection still shows when SelectedItem
         // is null.
         MapView.SelectedIndexes = SelectedNotes;
-        var themap = ActiveMap;
-        if (themap == null || NotesGrid.SelectedItem is not NoteRow row)
+        var activeMap = ActiveMap;
+        if (activeMap == null || NotesGrid.SelectedItem is not NoteRow row)
         {
             MapView.SelectedIndex = WaveView.SelectedIndex = -1;
             // With no single selection, any bend drag is abandoned without committing.
@@ -52,16 +52,16 @@ public partial class MainWindow : Window
         MapView.SelectedIndex = WaveView.SelectedIndex = row.Index;
         MapView.InvalidateVisual();
         WaveView.InvalidateVisual();
-        var note = themap.Notes[row.Index];
+        var note = activeMap.Notes[row.Index];
         FillEditFields(note);
         FillBendFields();
         // No auto-scroll during a boundary drag, which would move the view under the pointer.
         if (!MapView.IsBoundaryDragging) RevealTime(note.StartSeconds, note.EndSeconds);
-        var remainingBend = themap.Bends.FirstOrDefault(b => b.NoteIndex == row.Index);
+        var bend = activeMap.Bends.FirstOrDefault(b => b.NoteIndex == row.Index);
         DetailLabel.Text = $"{note.Name}\nStart: {note.StartSeconds:0.000}s\nEnd: {note.EndSeconds:0.000}s\nDuration: {note.EndSeconds - note.StartSeconds:0.000}s\n" +
             (MapView.ConfirmedIndexes.Contains(row.Index) ? "Manually confirmed; original uncertainty evidence retained." :
              note.Uncertain ? "Uncertain: inspect against the recording." : "No uncertainty flag.") +
-            (remainingBend is null ? "" : $"\n{(remainingBend.IsManual ? "Manual bend" : "Probable bend")}: +{remainingBend.ExcursionSemitones:0.00} semitones.\nMark: {remainingBend.MarkerTimeSeconds:0.000}s");
+            (bend is null ? "" : $"\n{(bend.IsManual ? "Manual bend" : "Probable bend")}: +{bend.ExcursionSemitones:0.00} semitones.\nMark: {bend.MarkerTimeSeconds:0.000}s");
         UpdateButtons();
     }
 
@@ -70,13 +70,13 @@ public partial class MainWindow : Window
 
     private void Navigate(int direction, object sender, RoutedEventArgs e)
     {
-        var map = ActiveMap;
-        if (map == null || map.Notes.Length == 0) return;
+        var activeMap = ActiveMap;
+        if (activeMap == null || activeMap.Notes.Length == 0) return;
         var current = NotesGrid.SelectedItem is NoteRow row ? row.Index : -1;
         // No wrap-around: stepping past either end does nothing. After selecting, the new note is
         // played.
         var next = current + direction;
-        if (next < 0 || next >= map.Notes.Length) return;
+        if (next < 0 || next >= activeMap.Notes.Length) return;
         SelectNote(next);
         PlayNote_Click(sender, e);
     }
@@ -461,8 +461,8 @@ public partial class MainWindow : Window
         else
         {
             // Free means no note spans the click time, treating a note's end as exclusive.
-            var location=MapView.CreationLocation(point);bool notTaken=!map.Notes.Any(n=>n.StartSeconds<=time&&n.EndSeconds>time);
-            Add(menu,"Create note here",() => _=location is {} loc?CreateAsync(loc.Start,loc.End):Task.CompletedTask,CanEdit&&notTaken&&location.HasValue);
+            var location=MapView.CreationLocation(point);bool free=!map.Notes.Any(n=>n.StartSeconds<=time&&n.EndSeconds>time);
+            Add(menu,"Create note here",() => _=location is {} loc?CreateAsync(loc.Start,loc.End):Task.CompletedTask,CanEdit&&free&&location.HasValue);
             Add(menu,"New note length…",() => _=CreateCustomLengthAsync(),CanEdit);
         }
         double a=hit>=0&&SelectedNotes.Length>0?SelectedNotes.Min(i=>visible.Notes[i].StartSeconds):time;
@@ -478,8 +478,8 @@ public partial class MainWindow : Window
         return menu;
     }
 
-    private static void Add(ContextMenu m,string title,Action a,bool enabled)
-    { var i=new MenuItem{Header=title,IsEnabled=enabled};i.Click+=(_,_)=>a();m.Items.Add(i); }
+    private static void Add(ContextMenu menu,string title,Action action,bool enabled)
+    { var item=new MenuItem{Header=title,IsEnabled=enabled};item.Click+=(_,_)=>action();menu.Items.Add(item); }
 
     /// <summary>
     /// Menu commands reuse the click path through a throwaway Button whose Tag carries the action,

@@ -50,5 +50,5 @@ public sealed class WaveformView : TimelineView {
  /// A press inside a note's [start, end) selects the first matching note; otherwise it seeks.
  /// Presses already taken by a range gesture are ignored.
  /// </summary>
- protected override void OnMouseLeftButtonDown(System.Windows.Input.MouseButtonEventArgs e) { base.OnMouseLeftButtonDown(e); if(e.Handled||IsReanalysisDragging) return; double tt=Math.Clamp((e.GetPosition(this).X-52)/Span*Duration,0,Duration); if(Map!=null) for(int i=0;i<Map.Notes.Length;i++) if(tt>=Map.Notes[i].StartSeconds&&tt<Map.Notes[i].EndSeconds) {NoteSelected?.Invoke(i);return;} SeekRequested?.Invoke(tt); }
+ protected override void OnMouseLeftButtonDown(System.Windows.Input.MouseButtonEventArgs e) { base.OnMouseLeftButtonDown(e); if(e.Handled||IsReanalysisDragging) return; double time=Math.Clamp((e.GetPosition(this).X-52)/Span*Duration,0,Duration); if(Map!=null) for(int i=0;i<Map.Notes.Length;i++) if(time>=Map.Notes[i].StartSeconds&&time<Map.Notes[i].EndSeconds) {NoteSelected?.Invoke(i);return;} SeekRequested?.Invoke(time); }
 }
