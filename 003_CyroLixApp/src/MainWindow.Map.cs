@@ -178,8 +178,7 @@ public partial class MainWindow : Window
         if (MapView == null || MapScroll == null || ZoomSlider == null) return;
         var viewport = Math.Max(400, MapScroll.ViewportWidth);
         if (double.IsNaN(viewport) || double.IsInfinity(viewport)) return;
-        var captureWidth = viewport * ZoomSlider.Value;
-        TimelinePanel.Width = captureWidth;
+        TimelinePanel.Width = viewport * ZoomSlider.Value;
         // The vertical scrollbar width is subtracted. For example, a 800 px viewport at zoom 3
         // gives a 2400 px panel, with views slightly narrower.
         MapView.Width = WaveView.Width = AnnotationView.Width = Math.Max(1, TimelinePanel.Width - SystemParameters.VerticalScrollBarWidth);
