@@ -42,7 +42,7 @@ public static class MidiFileDrop
             (uint)path.Capacity, 0);
         // On a short buffer the call returns the size needed including the terminator, so a result
         // at or above capacity means retry with a larger buffer.
-        if ((ulong)needed >= (ulong)path.Capacity)
+        if (needed >= path.Capacity)
         {
             path.EnsureCapacity(checked((int)needed + 1));
             needed = GetFinalPathNameByHandle(handle, path,
@@ -65,7 +65,7 @@ public static class MidiFileDrop
 
         // Zero means the call failed. A size still too large after the retry is also treated as
         // failure.
-        if (needed == 0 || (ulong)needed >= (ulong)path.Capacity)
+        if (needed == 0 || needed >= path.Capacity)
             throw new IOException(
                 "Windows could not resolve the MIDI file location.",
                 new Win32Exception(Marshal.GetLastWin32Error()));
