@@ -125,26 +125,26 @@ public partial class MainWindow : Window
         ReanalysisPanel.IsExpanded = true; ReanalysisPanel.BringIntoView();
         ReanalysisScope_Changed(this, new RoutedEventArgs());
     }
-    private void PreviewReanalysisRange(double a, double b)
+    private void PreviewReanalysisRange(double start, double end)
     {
         foreach (TimelineView view in new TimelineView[] { MapView, WaveView })
         {
-            view.ReanalysisPreviewStart = a; view.ReanalysisPreviewEnd = b; view.InvalidateVisual();
+            view.ReanalysisPreviewStart = start; view.ReanalysisPreviewEnd = end; view.InvalidateVisual();
         }
         if (map is not null)
         {
-            ReanalysisScope scope = SectionReanalysis.Scope(map, a, b);
+            ReanalysisScope scope = SectionReanalysis.Scope(map, start, end);
             // Shows the dragged range and the wider whole-note range that release would replace.
-            ReanalysisHint.Text = $"Drag {a:0.###}–{b:0.###} s. On release replace {scope.Start:0.###}–{scope.End:0.###} s (whole notes). Esc cancels.";
+            ReanalysisHint.Text = $"Drag {start:0.###}–{end:0.###} s. On release replace {scope.Start:0.###}–{scope.End:0.###} s (whole notes). Esc cancels.";
         }
     }
     private void ClearRangePreview() { foreach (TimelineView view in new TimelineView[] { MapView, WaveView }) { view.ReanalysisPreviewEnd = view.ReanalysisPreviewStart = null; view.InvalidateVisual(); } }
-    private void CommitReanalysisRange(double a, double b)
+    private void CommitReanalysisRange(double start, double end)
     {
         ClearRangePreview();
         // The flag stops handlers from reacting to each assignment; the scope is refreshed once
         // below.
-        changingReanalysis = true; reanalysisStart = a; reanalysisEnd = b; changingReanalysis = false;
+        changingReanalysis = true; reanalysisStart = start; reanalysisEnd = end; changingReanalysis = false;
         ReanalysisScope_Changed(this, new RoutedEventArgs());
     }
     private void CancelReanalysisRange() { ClearRangePreview(); ReanalysisScope_Changed(this, new RoutedEventArgs()); }
