@@ -13,7 +13,7 @@ namespace CyroLix.Desktop.Tests;
 /// Annotations, grid, section reanalysis, MIDI export, guitar roll and the shortcuts window,
 /// each through the real MainWindow on a rendered riff.
 /// </summary>
-public class Part2JobTests
+public class ToolsTests
 {
     static Point Lane(MainWindow window, TimelineLane lane, double seconds, double y = -1)
     {
