@@ -442,12 +442,11 @@ public partial class MainWindow : Window
             var result = await new AudioAnalyzer(new PythonPitchWorker(
                 runtime.PythonPath, runtime.ScriptPath)).AnalyzeAsync(
                 slice.Path, cancellation.Token, progress, profile);
-            var replacement = result;
             cancellation.Token.ThrowIfCancellationRequested();
             // The hashes inside this lambda take CancellationToken.None. Once it has started, only
             // the check after it observes cancellation.
             var candidate = await Task.Run(() => SectionReanalysis.Propose(
-                snapshot, replacement, actualScope, profile, AppVersion,
+                snapshot, result, actualScope, profile, AppVersion,
                 AnalysisDocumentStore.HashAudio(typeof(NoteMap).Assembly.Location,
                     CancellationToken.None),
                 AnalysisDocumentStore.HashAudio(runtime.ScriptPath, CancellationToken.None),
