@@ -113,7 +113,7 @@ public partial class MainWindow
         var previousPrimary = primarySelectedNote;
         // The selection is carried as note ids, because edits shift indexes. The primary note
         // comes first, and out-of-range indexes and duplicates are dropped.
-        var previousSecondary = new[] { previousPrimary }.Concat(SelectedNotes)
+        var previousSelectionIds = new[] { previousPrimary }.Concat(SelectedNotes)
             .Where(i => i >= 0 && i < previousIds.Length).Distinct()
             .Select(i => previousIds[i]).ToArray();
         // This must run before Session.Apply. Afterwards Session.Current is the new state, and the
@@ -122,7 +122,7 @@ public partial class MainWindow
         // A newly added edit with result ids, such as split halves, selects those notes. Otherwise
         // the previous selection is kept.
         var resultIds = latestEdit is not null && latestEdit != Session.Current.Edits.LastOrDefault()
-            && latestEdit.ResultNoteIds.Length > 0 ? latestEdit.ResultNoteIds : previousSecondary;
+            && latestEdit.ResultNoteIds.Length > 0 ? latestEdit.ResultNoteIds : previousSelectionIds;
         Session.Apply(state); RefreshDocumentView();
         // The primary note becomes -1 when its id no longer exists.
         int restoredPrimary = previousPrimary >= 0 && previousPrimary < previousIds.Length
@@ -168,11 +168,11 @@ public partial class MainWindow
         int index = selected.Length == 1 ? selected[0] : -1;
         // Only joins of two or more notes prompt. The value is true when the user did not choose
         // Join. An empty pitch field means MIDI 60.
-        bool confirmJoin = command == "merge" && selected.Length >= 2
+        bool joinDeclined = command == "merge" && selected.Length >= 2
             && await PromptDialog.Show(this, "Join notes",
                 $"Join {selected.Length} selected notes to MIDI {(int)(editPitch ?? 60)}? Gaps inside the selection are included; one Undo restores all notes.",
                 ["Join", "Cancel"]) != "Join";
-        if (confirmJoin) return;
+        if (joinDeclined) return;
         // index is -1 unless exactly one note is selected. For create, an empty field gives a 0.25
         // s default length. Split divides at the midpoint (1.0–2.0 splits at 1.5). Restore covers
         // the selection's extent. With nothing selected it runs from the cursor to 0.25 s later,
