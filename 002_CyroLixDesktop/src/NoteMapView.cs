@@ -82,15 +82,15 @@ public sealed class NoteMapView : TimelineLane
         // Clipping keeps scrolled lanes out of the top and bottom margins.
         using var clip=dc.PushClip(new Rect(0,Top,Bounds.Width,Math.Max(1,PitchContentBottom-PitchContentTop)));
         // Each lane spans p ± 0.5, and lanes outside the plot are skipped.
-        var lane=new Pen(new SolidColorBrush(Color.Parse("#2A3A4E"))); for(var p=(int)Math.Ceiling(range.Low);p<=range.High;p++){var y1=Y(p+.5);var y0=Y(p-.5);if(y0<Top||y1>Bounds.Height-Bottom)continue;dc.DrawRectangle(new SolidColorBrush(Color.Parse(p%2==0?"#131F2E":"#0F1926")),null,new Rect(Left,y1,Math.Max(1,Bounds.Width-Left-16),Math.Max(1,y0-y1)));
+        var lane=new Pen(new SolidColorBrush(Color.Parse("#2A3A4E"))); for(var p=(int)Math.Ceiling(range.Low);p<=range.High;p++){var y1=Y(p+.5);var y0=Y(p-.5);if(y0<Top||y1>Bounds.Height-Bottom)continue;dc.DrawRectangle(new SolidColorBrush(Color.Parse(p%2==0?"#131F2E":"#0F1926")),null,new Rect(Left,y1,Math.Max(1,Bounds.Width-Left-PlotRight),Math.Max(1,y0-y1)));
             // Labels every k-th semitone with k = ceil(14 / PitchPixels), keeping them about 14 px
             // apart. At 5 px per semitone, every third is labelled.
-            if (ShowPitchLines)dc.DrawLine(lane, new Point(Left,y1),new Point(Bounds.Width-16,y1)); if(p%Math.Max(1,(int)Math.Ceiling(14/PitchPixels))==0)Text(dc,new NoteInterval(p,0,1,default).Name,new Point(8,Y(p)-7),Brushes.LightSlateGray,11);}
+            if (ShowPitchLines)dc.DrawLine(lane, new Point(Left,y1),new Point(Bounds.Width-PlotRight,y1)); if(p%Math.Max(1,(int)Math.Ceiling(14/PitchPixels))==0)Text(dc,new NoteInterval(p,0,1,default).Name,new Point(8,Y(p)-7),Brushes.LightSlateGray,11);}
         DrawGrid(dc,PitchContentTop,PitchContentBottom);
         // Skipped when it equals Map (the same notes), so notes are not drawn twice.
-        if(GhostMap is { } ghostMap && !Equals(ghostMap,Map))foreach(var note in ghostMap.Notes.Where(n=>n.EndSeconds>=Viewport.Start&&n.StartSeconds<=Viewport.End)){var gx0=Math.Max(Left,X(note.StartSeconds));var gx1=Math.Min(Bounds.Width-16,X(note.EndSeconds));dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30,180,195,220)),new Pen(new SolidColorBrush(Color.FromArgb(80,180,195,220))),new Rect(gx0,Y(note.Pitch)-4,Math.Max(1,gx1-gx0),8));}
+        if(GhostMap is { } ghostMap && !Equals(ghostMap,Map))foreach(var note in ghostMap.Notes.Where(n=>n.EndSeconds>=Viewport.Start&&n.StartSeconds<=Viewport.End)){var gx0=Math.Max(Left,X(note.StartSeconds));var gx1=Math.Min(Bounds.Width-PlotRight,X(note.EndSeconds));dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30,180,195,220)),new Pen(new SolidColorBrush(Color.FromArgb(80,180,195,220))),new Rect(gx0,Y(note.Pitch)-4,Math.Max(1,gx1-gx0),8));}
         if(Map is {} n){
-        foreach(var d in ShowUncertainty?n.Diagnostics.Where(d=>d.EndSeconds>=Viewport.Start&&d.StartSeconds<=Viewport.End):[]){dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(35,235,120,120)),null,new Rect(Math.Max(Left,X(d.StartSeconds)),PitchContentTop,Math.Max(1,Math.Min(Bounds.Width-16,X(d.EndSeconds))-Math.Max(Left,X(d.StartSeconds))),Math.Max(1,PitchContentBottom-PitchContentTop)));}
+        foreach(var d in ShowUncertainty?n.Diagnostics.Where(d=>d.EndSeconds>=Viewport.Start&&d.StartSeconds<=Viewport.End):[]){dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(35,235,120,120)),null,new Rect(Math.Max(Left,X(d.StartSeconds)),PitchContentTop,Math.Max(1,Math.Min(Bounds.Width-PlotRight,X(d.EndSeconds))-Math.Max(Left,X(d.StartSeconds))),Math.Max(1,PitchContentBottom-PitchContentTop)));}
         // Notes are 65% of a semitone tall, clamped to 3..25 px.
         var noteHeight=Math.Clamp(Math.Abs(Y(60)-Y(61))*.65,3,25);
         for(int index=0;index<n.Notes.Length;index++){
@@ -101,7 +101,7 @@ public sealed class NoteMapView : TimelineLane
             var fill=new SolidColorBrush(Color.Parse(display.Uncertain&&!ConfirmedIndexes.Contains(index)?"#59311C":"#184250"));
             var line=new Pen(SelectedIndexes.Contains(index)||index==selected?Brushes.White:new SolidColorBrush(Color.Parse(display.Uncertain&&!ConfirmedIndexes.Contains(index)?"#E09B64":"#45ADB8")),SelectedIndexes.Contains(index)||index==selected?2:1);
             // Clipped to the left and right margins. The 3 px minimum keeps short notes visible.
-            var rect=new Rect(Math.Max(Left,X(display.StartSeconds)),Y(display.Pitch)-noteHeight/2,Math.Max(3,Math.Min(Bounds.Width-16,X(display.EndSeconds))-Math.Max(Left,X(display.StartSeconds))),noteHeight);
+            var rect=new Rect(Math.Max(Left,X(display.StartSeconds)),Y(display.Pitch)-noteHeight/2,Math.Max(3,Math.Min(Bounds.Width-PlotRight,X(display.EndSeconds))-Math.Max(Left,X(display.StartSeconds))),noteHeight);
             dc.DrawRectangle(fill,line,rect,2,2);
             if(rect.Width>28)Text(dc,display.Name,new Point(rect.X+3,rect.Y-13),Brushes.White,10);
         }
@@ -121,7 +121,7 @@ public sealed class NoteMapView : TimelineLane
     {
         base.OnPointerPressed(e); if(e.Handled || HandleNotePointer(e))return;
         if(Duration<=0||!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)return;
-        var p=e.GetPosition(this); if(p.X<Left||p.X>Bounds.Width-16||p.Y<Top||p.Y>Bounds.Height-Bottom)return; var time=TimeAt(p.X); int found=-1;
+        var p=e.GetPosition(this); if(p.X<Left||p.X>Bounds.Width-PlotRight||p.Y<Top||p.Y>Bounds.Height-Bottom)return; var time=TimeAt(p.X); int found=-1;
         SelectionModifiers=e.KeyModifiers;
         // The tolerance is the larger of 8 px and half a semitone.
         if(Map is {} map)for(int i=0;i<map.Notes.Length;i++)if(time>=map.Notes[i].StartSeconds&&time<=map.Notes[i].EndSeconds&&Math.Abs(p.Y-Y(map.Notes[i].Pitch))<=Math.Max(8,Math.Abs(Y(60)-Y(61))/2)){found=i;break;}
@@ -148,7 +148,7 @@ public sealed class NoteMapView : TimelineLane
     // gestures; normal timeline clicks still fall through to scrub/seek.
     bool HandleNotePointer(PointerPressedEventArgs e)
     {
-        var point=e.GetPosition(this);if(Duration<=0||point.X<Left||point.X>Bounds.Width-16||point.Y<Top||point.Y>Bounds.Height-Bottom)return false;var properties=e.GetCurrentPoint(this).Properties;
+        var point=e.GetPosition(this);if(Duration<=0||point.X<Left||point.X>Bounds.Width-PlotRight||point.Y<Top||point.Y>Bounds.Height-Bottom)return false;var properties=e.GetCurrentPoint(this).Properties;
         var time=TimeAt(point.X);int index=Hit(point,time);
         if(properties.IsRightButtonPressed)
         {
@@ -216,7 +216,7 @@ public sealed class NoteMapView : TimelineLane
         // A pitch drag is reported only when released inside the plot with a changed pitch.
         // Releasing outside drops it. The edge and bend branches below release capture the same
         // way. An edge is reported only if it moved, while a bend is always reported.
-        if(pitchNote>=0){int note=pitchNote,newPitch=pitchPreview;var point=e.GetPosition(this);bool released=point.X>=Left&&point.X<=Bounds.Width-16&&point.Y>=Top&&point.Y<=Bounds.Height-Bottom;pitchNote=-1;editPointer=null;e.Pointer.Capture(null);PitchGestureChanged?.Invoke();if(released&&newPitch!=Map!.Notes[note].Pitch){suppressDoubleAfterDrag=true;NoteEditRequested?.Invoke("pitchDrag",note,newPitch,Map.Notes[note].StartSeconds,Map.Notes[note].EndSeconds);}e.Handled=true;}
+        if(pitchNote>=0){int note=pitchNote,newPitch=pitchPreview;var point=e.GetPosition(this);bool released=point.X>=Left&&point.X<=Bounds.Width-PlotRight&&point.Y>=Top&&point.Y<=Bounds.Height-Bottom;pitchNote=-1;editPointer=null;e.Pointer.Capture(null);PitchGestureChanged?.Invoke();if(released&&newPitch!=Map!.Notes[note].Pitch){suppressDoubleAfterDrag=true;NoteEditRequested?.Invoke("pitchDrag",note,newPitch,Map.Notes[note].StartSeconds,Map.Notes[note].EndSeconds);}e.Handled=true;}
         else if(edgeNote>=0){int note=edgeNote;edgeNote=-1;editPointer=null;e.Pointer.Capture(null);var original=Map!.Notes[note];if(edgePreviewStart!=original.StartSeconds||edgePreviewEnd!=original.EndSeconds){suppressDoubleAfterDrag=true;NoteEditRequested?.Invoke("bounds",note,original.Pitch,edgePreviewStart,edgePreviewEnd);}e.Handled=true;}
         else if(bendPhase>=0&&bendPreview is {} bend){int note=bend.NoteIndex;bendPhase=-1;bendPreview=null;editPointer=null;e.Pointer.Capture(null);BendEditRequested?.Invoke(note,bend);e.Handled=true;}
         InvalidateVisual();
