@@ -144,9 +144,9 @@ public partial class MainWindow : Window
 
     void UpdatePitchScroll()
     {
-        double viewport = Math.Max(1, MapView.Bounds.Height - 58);
-        PitchScroll.Maximum = Math.Max(0, MapView.PitchExtent - viewport);
-        PitchScroll.ViewportSize = viewport;
+        double visibleHeight = Math.Max(1, MapView.Bounds.Height - 58);
+        PitchScroll.Maximum = Math.Max(0, MapView.PitchExtent - visibleHeight);
+        PitchScroll.ViewportSize = visibleHeight;
         PitchScroll.Value = Math.Min(PitchScroll.Value, PitchScroll.Maximum);
         MapView.PitchOffset = PitchScroll.Value;
         PitchScroll.IsVisible = PitchScroll.Maximum > 0;

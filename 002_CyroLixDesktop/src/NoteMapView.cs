@@ -89,13 +89,13 @@ public sealed class NoteMapView : TimelineLane
         DrawGrid(dc,PitchContentTop,PitchContentBottom);
         // Skipped when it equals Map (the same notes), so notes are not drawn twice.
         if(GhostMap is { } ghostMap && !Equals(ghostMap,Map))foreach(var note in ghostMap.Notes.Where(n=>n.EndSeconds>=Viewport.Start&&n.StartSeconds<=Viewport.End)){var gx0=Math.Max(Left,X(note.StartSeconds));var gx1=Math.Min(Bounds.Width-PlotRight,X(note.EndSeconds));dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30,180,195,220)),new Pen(new SolidColorBrush(Color.FromArgb(80,180,195,220))),new Rect(gx0,Y(note.Pitch)-4,Math.Max(1,gx1-gx0),8));}
-        if(Map is {} n){
-        foreach(var d in ShowUncertainty?n.Diagnostics.Where(d=>d.EndSeconds>=Viewport.Start&&d.StartSeconds<=Viewport.End):[]){dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(35,235,120,120)),null,new Rect(Math.Max(Left,X(d.StartSeconds)),PitchContentTop,Math.Max(1,Math.Min(Bounds.Width-PlotRight,X(d.EndSeconds))-Math.Max(Left,X(d.StartSeconds))),Math.Max(1,PitchContentBottom-PitchContentTop)));}
+        if(Map is {} map){
+        foreach(var d in ShowUncertainty?map.Diagnostics.Where(d=>d.EndSeconds>=Viewport.Start&&d.StartSeconds<=Viewport.End):[]){dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(35,235,120,120)),null,new Rect(Math.Max(Left,X(d.StartSeconds)),PitchContentTop,Math.Max(1,Math.Min(Bounds.Width-PlotRight,X(d.EndSeconds))-Math.Max(Left,X(d.StartSeconds))),Math.Max(1,PitchContentBottom-PitchContentTop)));}
         // Notes are 65% of a semitone tall, clamped to 3..25 px.
         var noteHeight=Math.Clamp(Math.Abs(Y(60)-Y(61))*.65,3,25);
-        for(int index=0;index<n.Notes.Length;index++){
+        for(int index=0;index<map.Notes.Length;index++){
             // Drag previews replace the stored pitch or bounds while a gesture runs.
-            var display = index==pitchNote ? n.Notes[index] with {Pitch=pitchPreview} : n.Notes[index];
+            var display = index==pitchNote ? map.Notes[index] with {Pitch=pitchPreview} : map.Notes[index];
             if(index==edgeNote)display=display with {StartSeconds=edgePreviewStart,EndSeconds=edgePreviewEnd};
             if(display.EndSeconds<Viewport.Start||display.StartSeconds>Viewport.End)continue;
             var fill=new SolidColorBrush(Color.Parse(display.Uncertain&&!ConfirmedIndexes.Contains(index)?"#59311C":"#184250"));
@@ -108,7 +108,7 @@ public sealed class NoteMapView : TimelineLane
         Point? previous=null;double previousTime=-1; var pitchLine=new Pen(new SolidColorBrush(Color.Parse("#BEFF3C")),1.5);
         // The line breaks at frames outside the viewport, at unvoiced frames and at non-finite
         // pitches. Frames more than 50 ms apart are also not joined.
-        foreach(var frame in MeasuredPitchCurve??n.PitchCurve){ if(frame.TimeSeconds<Viewport.Start||frame.TimeSeconds>Viewport.End){previous=null;continue;}
+        foreach(var frame in MeasuredPitchCurve??map.PitchCurve){ if(frame.TimeSeconds<Viewport.Start||frame.TimeSeconds>Viewport.End){previous=null;continue;}
             if(!frame.Voiced||frame.FrequencyHz is not > 0){previous=null;continue;} var pitch=69+12*Math.Log2(frame.FrequencyHz.Value/440);if(!double.IsFinite(pitch)){previous=null;continue;} var point=new Point(X(frame.TimeSeconds),Y(pitch));
             if(previous is {} p&&frame.TimeSeconds-previousTime<=.05)dc.DrawLine(pitchLine,p,point);
             previous=point;previousTime=frame.TimeSeconds;}
@@ -174,8 +174,8 @@ public sealed class NoteMapView : TimelineLane
         if(ShowBendHandles&&selected>=0&&Map?.Bends.FirstOrDefault(b=>b.NoteIndex==selected) is { } existingBend)
         {
             // Handle order matches bendPhase 0..3. Handles 1 and 2 sit at the excursion pitch.
-            var di=new[]{existingBend.RiseStartSeconds,existingBend.HoldStartSeconds,existingBend.HoldEndSeconds,existingBend.ReturnEndSeconds};
-            for(int i=0;i<4;i++){var pt=new Point(X(di[i]),Y(Map.Notes[selected].Pitch+(i is 1 or 2 ? existingBend.ExcursionSemitones : 0)));
+            var handleTimes=new[]{existingBend.RiseStartSeconds,existingBend.HoldStartSeconds,existingBend.HoldEndSeconds,existingBend.ReturnEndSeconds};
+            for(int i=0;i<4;i++){var pt=new Point(X(handleTimes[i]),Y(Map.Notes[selected].Pitch+(i is 1 or 2 ? existingBend.ExcursionSemitones : 0)));
                 if(Math.Sqrt(Math.Pow(point.X-pt.X,2)+Math.Pow(point.Y-pt.Y,2))<=8){bendPhase=i;bendPreview=existingBend;editPointer=e.Pointer;e.Pointer.Capture(this);Focus();e.Handled=true;return true;}
             }
         }
@@ -197,7 +197,7 @@ public sealed class NoteMapView : TimelineLane
     {
         base.OnPointerMoved(e); var point=e.GetPosition(this);var visibleTime=TimeAt(point.X);
         // The cursor changes only when a note gesture could start.
-        if(CanEdit&&!RangeEditingEnabled){int noteHit=Hit(point,visibleTime);bool edge=noteHit>=0&&Map is {} mapForEdges&&(Math.Abs(point.X-X(mapForEdges.Notes[noteHit].StartSeconds))<=6||Math.Abs(point.X-X(mapForEdges.Notes[noteHit].EndSeconds))<=6);bool bendHandle=ShowBendHandles&&selected>=0&&Map?.Bends.FirstOrDefault(b=>b.NoteIndex==selected) is {} hb&&new[]{(hb.RiseStartSeconds,0),(hb.HoldStartSeconds,hb.ExcursionSemitones),(hb.HoldEndSeconds,hb.ExcursionSemitones),(hb.ReturnEndSeconds,0)}.Any(h=>Math.Abs(point.X-X(h.Item1))<=8&&Math.Abs(point.Y-Y(Map.Notes[selected].Pitch+h.Item2))<=8);Cursor=new Cursor(edgeNote>=0||bendPhase>=0||edge||bendHandle?StandardCursorType.SizeWestEast:pitchNote>=0||noteHit>=0?StandardCursorType.SizeNorthSouth:StandardCursorType.Arrow);}
+        if(CanEdit&&!RangeEditingEnabled){int noteHit=Hit(point,visibleTime);bool edge=noteHit>=0&&Map is {} mapForEdges&&(Math.Abs(point.X-X(mapForEdges.Notes[noteHit].StartSeconds))<=6||Math.Abs(point.X-X(mapForEdges.Notes[noteHit].EndSeconds))<=6);bool bendHandle=ShowBendHandles&&selected>=0&&Map?.Bends.FirstOrDefault(b=>b.NoteIndex==selected) is {} selectedBend&&new[]{(selectedBend.RiseStartSeconds,0),(selectedBend.HoldStartSeconds,selectedBend.ExcursionSemitones),(selectedBend.HoldEndSeconds,selectedBend.ExcursionSemitones),(selectedBend.ReturnEndSeconds,0)}.Any(h=>Math.Abs(point.X-X(h.Item1))<=8&&Math.Abs(point.Y-Y(Map.Notes[selected].Pitch+h.Item2))<=8);Cursor=new Cursor(edgeNote>=0||bendPhase>=0||edge||bendHandle?StandardCursorType.SizeWestEast:pitchNote>=0||noteHit>=0?StandardCursorType.SizeNorthSouth:StandardCursorType.Arrow);}
         // Vertical drag moves one semitone per pitchDragPixels, rounded away from zero and clamped
         // to 0..127. Upward movement raises the pitch. At 9.5 px per semitone, 15 px up gives
         // 1.58, which becomes +2.
@@ -238,14 +238,14 @@ public sealed class NoteMapView : TimelineLane
     void DrawBends(DrawingContext dc){var map=Map;if(map==null)return;
         foreach(var draft in map.Bends.Where(b=>b.ReturnEndSeconds>=Viewport.Start&&b.RiseStartSeconds<=Viewport.End)){
             // A previewed bend replaces the stored one for its note.
-            var b=bendPreview?.NoteIndex==draft.NoteIndex?bendPreview:draft;var baseP=map.Notes[b.NoteIndex].Pitch;
+            var b=bendPreview?.NoteIndex==draft.NoteIndex?bendPreview:draft;var basePitch=map.Notes[b.NoteIndex].Pitch;
             // Manual or previewed bends show a four-point outline. Others show a dot at the marker
             // time. Any active preview turns outlines gold.
             if(b.IsManual||bendPreview?.NoteIndex==draft.NoteIndex){
-                var points=new[]{new Point(X(b.RiseStartSeconds),Y(baseP)),new Point(X(b.HoldStartSeconds),Y(baseP+b.ExcursionSemitones)),new Point(X(b.HoldEndSeconds),Y(baseP+b.ExcursionSemitones)),new Point(X(b.ReturnEndSeconds),Y(baseP))};
+                var points=new[]{new Point(X(b.RiseStartSeconds),Y(basePitch)),new Point(X(b.HoldStartSeconds),Y(basePitch+b.ExcursionSemitones)),new Point(X(b.HoldEndSeconds),Y(basePitch+b.ExcursionSemitones)),new Point(X(b.ReturnEndSeconds),Y(basePitch))};
                 var pen=new Pen(bendPreview==null?Brushes.Cyan:Brushes.Gold,2,DashStyle.Dash);for(int i=1;i<points.Length;i++)dc.DrawLine(pen,points[i-1],points[i]);
-            } else dc.DrawEllipse(Brushes.Plum,null,new Point(X(b.MarkerTimeSeconds),Y(baseP+b.ExcursionSemitones)),5,5);
+            } else dc.DrawEllipse(Brushes.Plum,null,new Point(X(b.MarkerTimeSeconds),Y(basePitch+b.ExcursionSemitones)),5,5);
             // Handles appear only for the selected note while editing.
-            if(CanEdit&&ShowBendHandles&&b.NoteIndex==selected)foreach(var pt in new[]{new Point(X(b.RiseStartSeconds),Y(baseP)),new Point(X(b.HoldStartSeconds),Y(baseP+b.ExcursionSemitones)),new Point(X(b.HoldEndSeconds),Y(baseP+b.ExcursionSemitones)),new Point(X(b.ReturnEndSeconds),Y(baseP))})dc.DrawEllipse(Brushes.Gold,null,pt,4,4);
+            if(CanEdit&&ShowBendHandles&&b.NoteIndex==selected)foreach(var pt in new[]{new Point(X(b.RiseStartSeconds),Y(basePitch)),new Point(X(b.HoldStartSeconds),Y(basePitch+b.ExcursionSemitones)),new Point(X(b.HoldEndSeconds),Y(basePitch+b.ExcursionSemitones)),new Point(X(b.ReturnEndSeconds),Y(basePitch))})dc.DrawEllipse(Brushes.Gold,null,pt,4,4);
         }}
 }
